@@ -3,7 +3,6 @@ using CyteMex.Host.Forms;
 using System;
 using System.Web.Http;
 using System.Web.Http.Cors;
-using Swashbuckle.Swagger.Annotations;
 using log4net;
 using System.Collections.Generic;
 using System.Windows.Forms;

@@ -62,7 +62,7 @@ namespace CyteMex.Host.API
         {
             //gán giá trị ban đầu
             int sta = 0;
-            new frm_ConfigPKCS().Reset(pin,newpin,serial);
+            sta = new frm_ConfigPKCS().Reset(pin,newpin,serial);
             return sta;
         }
 

@@ -16,7 +16,7 @@ namespace CyteMex.Host.API
     [EnableCors(origins: "*", headers: "*", methods: "*")]
     public class QuanovoBHXHController : ApiController
     {
-        Session session = null;
+        ISession session = null;
 
         /// <summary>
         /// logger
@@ -34,11 +34,11 @@ namespace CyteMex.Host.API
                 "dd/MM/yyyy"
             };
             DateTime dt;
-            if (output.SignDate != null)
+            if (input.SignDate != null)
             {
                 try
                 {
-                    dt = DateTime.ParseExact(output.SignDate,
+                    dt = DateTime.ParseExact(input.SignDate,
                                          formats,
                                          System.Globalization.CultureInfo.InvariantCulture,
                                          System.Globalization.DateTimeStyles.None);

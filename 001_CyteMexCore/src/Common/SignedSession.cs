@@ -26,12 +26,13 @@ namespace CyteMex.Core.Common
 
         private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        public Session Session { get; set; }
+        public ISession Session { get; set; }
         public string Message { get; set; }
         public X509Certificate2 Certfiticate { get; set; }
         public string Label { get; internal set; }
 
-        private static Dictionary<string, Session> cacheSession = new Dictionary<string, Session>();
+        private static Dictionary<string, ISession> cacheSession = new Dictionary<string, ISession>();
+        private static Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
 
         public Resp Login()
         {
@@ -72,7 +73,7 @@ namespace CyteMex.Core.Common
 
         public static SignedSession getSession(string lstSerial, DateTime signDate)
         {
-            Session session = null;
+            ISession session = null;
             try
             {
                 bool r = cacheSession.TryGetValue(lstSerial, out session);
@@ -83,10 +84,10 @@ namespace CyteMex.Core.Common
             }
             if (session != null)
             {
-                var objAttr = new List<ObjectAttribute>()
+                var objAttr = new List<IObjectAttribute>()
                 {
-                    new ObjectAttribute(CKA.CKA_CLASS,CKO.CKO_CERTIFICATE),
-                    new ObjectAttribute(CKA.CKA_CERTIFICATE_TYPE,CKC.CKC_X_509)
+                    session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS,CKO.CKO_CERTIFICATE),
+                    session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE,CKC.CKC_X_509)
                 };
                 var objs = session.FindAllObjects(objAttr);
                 if (objs.Count > 0)
@@ -180,16 +181,16 @@ namespace CyteMex.Core.Common
             {
                 try
                 {
-                    Pkcs11 pkcs11 = new Pkcs11(dllslist, true);
-                    LibraryInfo lInfo = pkcs11.GetInfo();
-                    List<Slot> slots = pkcs11.GetSlotList(true);
+                    IPkcs11Library pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, dllslist, AppType.MultiThreaded);
+                    ILibraryInfo lInfo = pkcs11.GetInfo();
+                    List<ISlot> slots = pkcs11.GetSlotList(SlotsType.WithTokenPresent);
                     foreach (var s in slots)
                     {
-                        var session = s.OpenSession(true);
-                        var objAttr = new List<ObjectAttribute>()
+                        var session = s.OpenSession(SessionType.ReadOnly);
+                        var objAttr = new List<IObjectAttribute>()
                         {
-                            new ObjectAttribute(CKA.CKA_CLASS,CKO.CKO_CERTIFICATE),
-                            new ObjectAttribute(CKA.CKA_CERTIFICATE_TYPE,CKC.CKC_X_509)
+                            session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS,CKO.CKO_CERTIFICATE),
+                            session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE,CKC.CKC_X_509)
                         };
                         var objs = session.FindAllObjects(objAttr);
                         if (objs.Count > 0)

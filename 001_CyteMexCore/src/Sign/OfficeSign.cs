@@ -23,6 +23,18 @@ namespace CyteMex.Core.Sign
         }
 
         /// <summary>
+        /// Keeps the subject name and takes the first store certificate found for it, which
+        /// SignOfficeLink and SignOfficeFolder sign with.
+        /// </summary>
+        public OfficeSign(string subjectName)
+        {
+            this.subjectName = subjectName;
+            var cers = DigitalCertificateInfo.GetCertificatesFromStore(subjectName);
+            if (cers.Count > 0)
+                cert = cers[0];
+        }
+
+        /// <summary>
         /// Only the first certificate in cers is ever used, because both the success and the
         /// failure path return inside the loop. On failure the caller gets null and a generic
         /// message, and the exception text goes only to the log.
@@ -94,7 +106,8 @@ namespace CyteMex.Core.Sign
         /// Builds the output name from the source name plus the current hour and minute. For
         /// example, report.docx at 14:05 becomes report_1405_signed.docx, placed in savePath when
         /// one is given and beside the source otherwise. Two calls in the same minute produce the
-        /// same name. A null cert returns null with a message.
+        /// same name. The signed file is written there and its path returned. A null cert returns
+        /// null with a message.
         /// </summary>
         public string SignOfficeLink(string linkFileData, string savePath, ref string message)
         {
@@ -112,6 +125,9 @@ namespace CyteMex.Core.Sign
                         var dir = savePath;
                         fileSign = dir + "\\" + Path.GetFileNameWithoutExtension(linkFileData) + "_" + DateTime.Now.ToString("HHmm") + "_signed" + Path.GetExtension(linkFileData);
                     }
+                    var signo = new OfficeSignature();
+                    signo.DigitalSignatureCertificate = cert;
+                    signo.ApplyDigitalSignature(linkFileData, fileSign);
                     return fileSign;
                 }
                 catch (Exception ex)
@@ -129,8 +145,9 @@ namespace CyteMex.Core.Sign
         }
 
         /// <summary>
-        /// Returns 0 when the folder or any subfolder holds at least one matching file. Returns 1
-        /// when none is found, when cert is null, or when the folder cannot be read.
+        /// Signs every matching file in the folder and its subfolders through SignOfficeLink and
+        /// returns 0 when it has signed them. Returns 1 when none is found, when cert is null, or
+        /// when the folder cannot be read or a file cannot be signed.
         /// </summary>
         public int SignOfficeFolder(string linkFileData, string savePath, ref string message)
         {
@@ -153,6 +170,8 @@ namespace CyteMex.Core.Sign
                     FileInfo[] arrFileInfo = (FileInfo[])files.ToArray(typeof(FileInfo));
                     if (arrFileInfo.Count() > 0)
                     {
+                        foreach (FileInfo file in arrFileInfo)
+                            SignOfficeLink(file.FullName, savePath, ref message);
                         result = 0;
                     }
                     else

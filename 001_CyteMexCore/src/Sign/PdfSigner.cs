@@ -14,7 +14,7 @@ namespace CyteMex.Core.Sign
 {
     public class PdfSigner
     {
-        private static readonly ILog _logger = LogManager.GetLogger(typeof(XmlSigner).Name);
+        private static readonly ILog _logger = LogManager.GetLogger(typeof(XmlSign).Name);
 
         public PdfSigner()
         {
@@ -77,7 +77,7 @@ namespace CyteMex.Core.Sign
                         // or not the font is installed.
                         BaseFont bf = BaseFont.CreateFont(path, BaseFont.IDENTITY_H, true);
 
-                        appearance.Layer2Font = new iTextSharp.text.Font(bf, 8f, 0, BaseColor.RED);
+                        appearance.Layer2Font = new iTextSharp.text.Font(bf, 8f, 0, BaseColor.Red);
 
                         // Only the date is shown in the stamp. The full SignDate is stored
                         // separately in the signature.
@@ -92,12 +92,13 @@ namespace CyteMex.Core.Sign
                         // The stamp goes on the last page, in a field named "Signature".
                         appearance.SetVisibleSignature(rect, reader.NumberOfPages, "Signature");
 
-                        appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.DESCRIPTION;
+                        appearance.Render = PdfSignatureAppearance.SignatureRender.Description;
+                        appearance.Acro6Layers = true;
 
                         // The chain holds only the signer's certificate, and no CRL, OCSP response
                         // or timestamp is embedded. SignDetached closes the stamper and its
                         // stream, so the output file is complete only after this call.
-                        MakeSignature.SignDetached(appearance, signature, chain, null, null, null, 0, CryptoStandard.CMS);
+                        MakeSignature.SignDetached(appearance, signature, chain, null, null, null, 0, CryptoStandard.Cms);
 
                         var reader2 = File.ReadAllBytes(outPutFilePath);
 
@@ -195,7 +196,7 @@ namespace CyteMex.Core.Sign
                         var path = Path.GetDirectoryName(Application.ExecutablePath) + "\\Resources\\times.ttf";
                         BaseFont bf = BaseFont.CreateFont(path, BaseFont.IDENTITY_H, true);
 
-                        appearance.Layer2Font = new iTextSharp.text.Font(bf, 8f, 0, BaseColor.RED);
+                        appearance.Layer2Font = new iTextSharp.text.Font(bf, 8f, 0, BaseColor.Red);
 
                         appearance.Layer2Text = "Ký số bởi: " + SubjectName + " " + Environment.NewLine + "Ngày ký: " + SignDate.ToString("dd-MM-yyyy");
 
@@ -206,9 +207,10 @@ namespace CyteMex.Core.Sign
 
                         appearance.SetVisibleSignature(rect, reader.NumberOfPages, "Signature");
 
-                        appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.DESCRIPTION;
+                        appearance.Render = PdfSignatureAppearance.SignatureRender.Description;
+                        appearance.Acro6Layers = true;
 
-                        MakeSignature.SignDetached(appearance, signature, chain, null, null, null, 0, CryptoStandard.CMS);
+                        MakeSignature.SignDetached(appearance, signature, chain, null, null, null, 0, CryptoStandard.Cms);
 
                         // ToArray still works after SignDetached has closed the MemoryStream.
                         var reader2 = ms.ToArray();

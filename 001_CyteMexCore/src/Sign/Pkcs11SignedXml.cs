@@ -69,7 +69,7 @@ namespace CyteMex.Core.Sign
         /// CKM_RSA_PKCS applies PKCS#1 v1.5 padding but does no hashing, so the canonical
         /// SignedInfo is hashed here and wrapped in a DigestInfo before it goes to the token.
         /// </summary>
-        void sign(string DigestAlgorithm, ObjectHandle key)
+        void sign(string DigestAlgorithm, IObjectHandle key)
         {
             byte[] BufferToHash = GetC14NXML("");
             byte[] hashBytes = null;
@@ -102,7 +102,7 @@ namespace CyteMex.Core.Sign
                     output = CreateDigestInfo(hashBytes, "1.3.14.3.2.26");
                     break;
             }
-            using (var mechanism = new Mechanism(CKM.CKM_RSA_PKCS))
+            using (var mechanism = session.Session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS))
             {
                 // Perform signing operation
                 m_signature.SignatureValue = session.Session.Sign(mechanism, key, output);
@@ -134,23 +134,23 @@ namespace CyteMex.Core.Sign
 			}
 
             //Determine the key slot to be used
-            List<ObjectAttribute> attributes = new List<ObjectAttribute>();
+            List<IObjectAttribute> attributes = new List<IObjectAttribute>();
             // The first search is narrowed to RSA private keys whose label matches Label.
-            attributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
-            attributes.Add(new ObjectAttribute(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
-            attributes.Add(new ObjectAttribute(CKA.CKA_LABEL, Label));
+            attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
+            attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
+            attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, Label));
 
             var foundObject = session.Session.FindAllObjects(attributes);
             // If no key carries the label, any RSA private key in the session becomes a candidate.
             if (foundObject.Count == 0)
             {
-                attributes = new List<ObjectAttribute>();
-                attributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
-                attributes.Add(new ObjectAttribute(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
+                attributes = new List<IObjectAttribute>();
+                attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
+                attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
                 foundObject = session.Session.FindAllObjects(attributes);
             }
             //Apply each key/slot
-            foreach (ObjectHandle keyHandle in foundObject)
+            foreach (IObjectHandle keyHandle in foundObject)
             {
                 //Sign the data using the current slot/key
                 this.sign(signatureDescription.DigestAlgorithm, keyHandle);
@@ -179,23 +179,23 @@ namespace CyteMex.Core.Sign
         private byte[] GetC14NXML(string prefix)
         {
             Type thisType = typeof(SignedXml);
-            // These member names belong to the framework's SignedXml internals. If one is not
-            // found, the lookup returns null and the next use throws.
-            FieldInfo bCacheValidField = thisType.GetField("bCacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
+            // These member names belong to the framework's SignedXml internals; where one is
+            // absent, Mono's (CoreFX's) name for the same member is taken.
+            FieldInfo bCacheValidField = thisType.GetField("bCacheValid", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_bCacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
             bool cacheValid = (bool)bCacheValidField.GetValue(this);
             Type signedInfoType = typeof(SignedInfo);
             PropertyInfo cacheValidProperty = signedInfoType.GetProperty("CacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
             bool infoCacheValid = (bool)cacheValidProperty.GetValue(SignedInfo, null);
             FieldInfo _digestedSignedInfoField = thisType.GetField("_digestedSignedInfo", BindingFlags.NonPublic | BindingFlags.Instance);
 
-            FieldInfo m_containingDocumentField = thisType.GetField("m_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_containingDocumentField = thisType.GetField("m_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance);
             XmlDocument doc = (XmlDocument)m_containingDocumentField.GetValue(this);
             string baseUri = (doc == null ? null : doc.BaseURI);
 
-            FieldInfo m_bResolverSetField = thisType.GetField("m_bResolverSet", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_bResolverSetField = thisType.GetField("m_bResolverSet", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_bResolverSet", BindingFlags.NonPublic | BindingFlags.Instance);
             bool m_bResolverSet = (bool)m_bResolverSetField.GetValue(this);
 
-            FieldInfo m_xmlResolverField = thisType.GetField("m_xmlResolver", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_xmlResolverField = thisType.GetField("m_xmlResolver", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_xmlResolver", BindingFlags.NonPublic | BindingFlags.Instance);
             XmlResolver xmlResolver = (XmlResolver)m_xmlResolverField.GetValue(this);
 
             // A resolver set by the caller wins. Otherwise URIs resolve through a secure resolver
@@ -211,7 +211,7 @@ namespace CyteMex.Core.Sign
             // prefix as the emitted signature.
             SetPrefix(prefix, el);
             XmlDocument inputData = (XmlDocument)preProcessElementInputMethod.Invoke(null, new object[] { el, resolver, baseUri });
-            FieldInfo m_contextField = thisType.GetField("m_context", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_contextField = thisType.GetField("m_context", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_context", BindingFlags.NonPublic | BindingFlags.Instance);
             MethodInfo getPropagatedAttributesMethod = thisUtilsType.GetMethod("GetPropagatedAttributes", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.NonPublic);
             object ctx = m_contextField.GetValue(this);
             // Namespace declarations inherited from the context element are added, so the
@@ -254,7 +254,7 @@ namespace CyteMex.Core.Sign
         byte[] GetC14NDigest(HashAlgorithm hash, string prefix)
         {
             Type thisType = typeof(SignedXml);
-            FieldInfo bCacheValidField = thisType.GetField("bCacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo bCacheValidField = thisType.GetField("bCacheValid", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_bCacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
             bool cacheValid = (bool)bCacheValidField.GetValue(this);
             Type signedInfoType = typeof(SignedInfo);
             PropertyInfo cacheValidProperty = signedInfoType.GetProperty("CacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -264,14 +264,14 @@ namespace CyteMex.Core.Sign
             // Reset the cached SignedInfo value
             if (!cacheValid || !infoCacheValid)
             {
-                FieldInfo m_containingDocumentField = thisType.GetField("m_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo m_containingDocumentField = thisType.GetField("m_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance);
                 XmlDocument doc = (XmlDocument)m_containingDocumentField.GetValue(this);
                 string baseUri = (doc == null ? null : doc.BaseURI);
 
-                FieldInfo m_bResolverSetField = thisType.GetField("m_bResolverSet", BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo m_bResolverSetField = thisType.GetField("m_bResolverSet", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_bResolverSet", BindingFlags.NonPublic | BindingFlags.Instance);
                 bool m_bResolverSet = (bool)m_bResolverSetField.GetValue(this);
 
-                FieldInfo m_xmlResolverField = thisType.GetField("m_xmlResolver", BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo m_xmlResolverField = thisType.GetField("m_xmlResolver", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_xmlResolver", BindingFlags.NonPublic | BindingFlags.Instance);
                 XmlResolver xmlResolver = (XmlResolver)m_xmlResolverField.GetValue(this);
 
                 XmlResolver resolver = (m_bResolverSet) ? xmlResolver : new XmlSecureResolver(new XmlUrlResolver(), baseUri);
@@ -283,7 +283,7 @@ namespace CyteMex.Core.Sign
                 XmlElement el = SignedInfo.GetXml();
                 SetPrefix(prefix, el);
                 XmlDocument inputData = (XmlDocument)preProcessElementInputMethod.Invoke(null, new object[] { el, resolver, baseUri });
-                FieldInfo m_contextField = thisType.GetField("m_context", BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo m_contextField = thisType.GetField("m_context", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_context", BindingFlags.NonPublic | BindingFlags.Instance);
                 MethodInfo getPropagatedAttributesMethod = thisUtilsType.GetMethod("GetPropagatedAttributes", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.NonPublic);
                 object ctx = m_contextField.GetValue(this);
                 object attrs = (ctx == null ? null : getPropagatedAttributesMethod.Invoke(null, new object[] { ctx }));
@@ -319,11 +319,11 @@ namespace CyteMex.Core.Sign
             ArrayList references = SignedInfo.References;
 
             Type thisType = typeof(SignedXml);
-            FieldInfo m_refProcessedField = thisType.GetField("m_refProcessed", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_refProcessedField = thisType.GetField("m_refProcessed", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_refProcessed", BindingFlags.NonPublic | BindingFlags.Instance);
             // The processed and level arrays must be fresh and sized to the current reference
             // count for the sort below.
             m_refProcessedField.SetValue(this, new bool[references.Count]);
-            FieldInfo m_refLevelCacheField = thisType.GetField("m_refLevelCache", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_refLevelCacheField = thisType.GetField("m_refLevelCache", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_refLevelCache", BindingFlags.NonPublic | BindingFlags.Instance);
             m_refLevelCacheField.SetValue(this, new int[references.Count]);
 
             Assembly ayXmlDSig = Assembly.Load("System.Security, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
@@ -357,7 +357,7 @@ namespace CyteMex.Core.Sign
                 thisNodeListAddMethod.Invoke(nodeList, new object[] { objectXmlElement });
             }
 
-            FieldInfo m_containingDocumentField = thisType.GetField("m_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_containingDocumentField = thisType.GetField("m_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance);
             Type thisReferenceType = typeof(Reference);
             MethodInfo thisUpdateHashValueMethod = thisReferenceType.GetMethod("UpdateHashValue", BindingFlags.NonPublic | BindingFlags.Instance);
             foreach (Reference reference in sortedRefList)

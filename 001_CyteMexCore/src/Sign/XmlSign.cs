@@ -31,7 +31,7 @@ namespace CyteMex.Core.Sign
                 case 32:
                     return SignPkcs32(fileData, typeSign, session);
                 case 68:
-                    return SignPkcs32(fileData, typeSign, session);
+                    return SignPkcs68(fileData, typeSign, session);
                 case 78:
                     return SignPkcs78(fileData, typeSign, session, signDate, noteToSign_Name, signNote_Name);
                 default:

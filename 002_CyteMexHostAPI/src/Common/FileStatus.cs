@@ -1,0 +1,9 @@
+namespace CyteMex.Host.Common
+{
+    public enum FileStatus
+    {
+        New,
+        Signed,
+        Error
+    }
+}
