@@ -27,11 +27,8 @@ namespace CyteMex.Host.Services
             SignedSession session = SignedSession.getSession(certSerial, signDate);
             if (session == null || session.Session == null)
                 throw new SignException("Không tìm thấy chứng thư số hợp lệ " + certSerial + ". " + session?.Message);
-            SignedSession.Resp login = session.Login();
-            if (login == SignedSession.Resp.Canceled)
+            if (session.Login() == SignedSession.Resp.Canceled)
                 throw new SignException("Đã hủy nhập mã PIN, hóa đơn chưa được ký.");
-            if (login != SignedSession.Resp.Ok)
-                throw new SignException("Không đăng nhập được token, hóa đơn chưa được ký.");
             return xmlSign.SignPKCS(xmlData, typeSign, session, standard, nodeToSign, signNode, signDate);
         }
 

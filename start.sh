@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# The start command: builds the program, sets up the stand-ins once in ./run (kept out of git:
+# test certificates in Mono's store, a SoftHSM2 token in place of the USB token), and starts it.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build 002_CyteMexHostAPI/CyteMex.Host.csproj -nologo -v q
+[ -f run/env.sh ] || bash stubs/token/setup.sh "$PWD/run"
+source run/env.sh
+export MONO_IOMAP=all
+exe=002_CyteMexHostAPI/bin/Debug/net48/CyteMex.Host.exe
+if [ -n "${DISPLAY:-}" ]; then
+    exec mono "$exe"
+fi
+exec xvfb-run -a mono "$exe"
