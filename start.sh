@@ -8,7 +8,10 @@ dotnet build 002_CyteMexHostAPI/CyteMex.Host.csproj -nologo -v q
 source run/env.sh
 export MONO_IOMAP=all
 exe=002_CyteMexHostAPI/bin/Debug/net48/CyteMex.Host.exe
-if [ -n "${DISPLAY:-}" ]; then
-    exec mono "$exe"
+# Dialogs need a display; without one, a virtual one (Xvfb) that outlives a restart of the program.
+if [ -z "${DISPLAY:-}" ]; then
+    export DISPLAY=:${XVFB_DISPLAY:-88}
+    pgrep -f "Xvfb $DISPLAY " >/dev/null || (Xvfb "$DISPLAY" -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &)
+    sleep 1
 fi
-exec xvfb-run -a mono "$exe"
+exec mono "$exe"

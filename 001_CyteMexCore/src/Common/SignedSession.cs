@@ -230,6 +230,10 @@ namespace CyteMex.Core.Common
                 catch (UnmanagedException)
                 {
                 }
+                catch (Pkcs11Exception ex)
+                {
+                    _logger.Error("Token " + dllslist + ": " + ex.Message);
+                }
             }
 
             signSession.Session = null;

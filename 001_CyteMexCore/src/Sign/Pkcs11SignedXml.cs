@@ -311,8 +311,8 @@ namespace CyteMex.Core.Sign
             return result;
         }
         /// <summary>
-        /// Follows the framework's reference digesting, but puts the "ds" prefix on Object and
-        /// Reference elements before other references are digested against them.
+        /// Follows the framework's reference digesting: Object and Reference elements are digested
+        /// as GetXml emits them, without a prefix, so that the signature verifies.
         /// </summary>
         void BuildDigestedReferences()
         {
@@ -348,12 +348,10 @@ namespace CyteMex.Core.Sign
             ConstructorInfo thisNodeListConstructor = thisNodeListType.GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { }, null);
             Object nodeList = thisNodeListConstructor.Invoke(null);
             MethodInfo thisNodeListAddMethod = thisNodeListType.GetMethod("Add", BindingFlags.Public | BindingFlags.Instance);
-            // Object elements go in with the "ds" prefix, so references into them digest the
-            // prefixed form.
+            // Object elements go in as they are emitted, so references into them digest that form.
             foreach (DataObject obj in m_signature.ObjectList)
             {
                 XmlElement objectXmlElement = obj.GetXml();
-                SetPrefix("ds", objectXmlElement);
                 thisNodeListAddMethod.Invoke(nodeList, new object[] { objectXmlElement });
             }
 
@@ -374,7 +372,6 @@ namespace CyteMex.Core.Sign
                 if (reference.Id != null)
                 {
                     XmlElement referenceXmlElement = reference.GetXml();
-                    SetPrefix("ds", referenceXmlElement);
                     thisNodeListAddMethod.Invoke(nodeList, new object[] { referenceXmlElement });
                 }
             }

@@ -14,8 +14,8 @@ namespace CyteMex.Host.Forms
 
         /// <summary>
         /// Changes the PIN of the token that holds the certificate with this serial, trying each
-        /// PKCS#11 library of PKCS11.list. Returns 0 when done, the token's error code when it
-        /// refuses (a wrong PIN), and 1 when no token holds the serial.
+        /// PKCS#11 library of PKCS11.list. Returns 0 when done, else the token's error code (a wrong
+        /// PIN, a slot it cannot open) or 1 when no token holds the serial.
         /// </summary>
         public int Reset(string pin, string newPin, string serial)
         {
