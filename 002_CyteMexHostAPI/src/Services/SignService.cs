@@ -47,6 +47,9 @@ namespace CyteMex.Host.Services
             doc.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(xmlData)));
             XmlElement signedElement = doc.GetElementsByTagName(tagSign).Item(0) as XmlElement;
             string id = signedElement == null ? "" : signedElement.GetAttribute("Id");
+            XmlNode signatureNode = doc.GetElementsByTagName(tagSignName).Item(0);
+            if (signatureNode == null)
+                signatureNode = doc.DocumentElement.AppendChild(doc.CreateElement(tagSignName));
 
             SignedXml signedXml = new SignedXml(doc) { SigningKey = cert.PrivateKey };
             signedXml.Signature.Id = signatureId;
@@ -58,9 +61,6 @@ namespace CyteMex.Host.Services
             signedXml.KeyInfo = keyInfo;
             signedXml.ComputeSignature();
 
-            XmlNode signatureNode = doc.GetElementsByTagName(tagSignName).Item(0);
-            if (signatureNode == null)
-                signatureNode = doc.DocumentElement.AppendChild(doc.CreateElement(tagSignName));
             signatureNode.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(doc.OuterXml));
         }
