@@ -9,13 +9,13 @@ namespace CyteMex.Tests
     /// <summary>Answers the program's next dialog of a kind, as the user would, from another thread.</summary>
     public static class Dialogs
     {
-        public static Task Answer<TForm>(Action<TForm> answer) where TForm : Form
+        public static Task Answer<TForm>(Action<TForm> answer, Func<TForm, bool> which = null) where TForm : Form
         {
             return Task.Run(() =>
             {
                 for (int i = 0; i < 600; i++)
                 {
-                    var form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
+                    var form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible && (which == null || which(f)));
                     if (form != null)
                     {
                         form.Invoke(new Action(() => answer(form)));
@@ -32,14 +32,14 @@ namespace CyteMex.Tests
             ((Button)form.Controls[button]).PerformClick();
         }
 
-        /// <summary>Types the PIN into the PIN dialog and presses OK.</summary>
-        public static Task EnterPin(string pin)
+        /// <summary>Types the PIN into the PIN dialog that shows this message and presses OK.</summary>
+        public static Task EnterPin(string pin, string message = "Vui lòng nhập mã PIN")
         {
             return Answer<CyteMex.Host.Forms.frm_Password>(form =>
             {
                 form.Controls["txtPin"].Text = pin;
                 Click(form, "btnOK");
-            });
+            }, form => form.Controls["lblMessage"].Text == message);
         }
     }
 }

@@ -1,0 +1,124 @@
+using System;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
+using CyteMex.Core.Common;
+using CyteMex.Core.Sign;
+using CyteMex.Host.Common;
+using CyteMex.Host.Forms;
+using iTextSharp.text.pdf;
+using Net.Pkcs11Interop.Common;
+using Xunit;
+
+namespace CyteMex.Tests
+{
+    /// <summary>The USB token's jobs, on the SoftHSM2 stand-in: the user answers the PIN dialog.</summary>
+    public class TokenTests
+    {
+        /// <summary>The program keeps the token's session logged in; the user pulls and plugs the token back.</summary>
+        private static void LogOut()
+        {
+            try
+            {
+                SignedSession.getSession(Api.TokenSerial, DateTime.Now).Session.Logout();
+            }
+            catch (Pkcs11Exception ex) when (ex.RV == CKR.CKR_USER_NOT_LOGGED_IN)
+            {
+            }
+        }
+
+        private static XmlSignInfo_Bill SignWithPin(XmlSignInfo_Bill request, params string[] pins)
+        {
+            LogOut();
+            Task answered = Task.Run(() =>
+            {
+                Dialogs.EnterPin(pins[0]).Wait();
+                if (pins.Length > 1)
+                    Dialogs.EnterPin(pins[1], "Mã PIN không đúng, vui lòng nhập lại").Wait();
+            });
+            var result = Api.Post<XmlSignInfo_Bill>("HoaDon/SignXml", request);
+            answered.Wait();
+            return result;
+        }
+
+        [Theory]
+        [InlineData(32, "/HDon/ds:Signature[@Id='seller']")]
+        [InlineData(68, "/HDon/DSCKS/NBan/ds:Signature[@Id='seller']")]
+        [InlineData(78, "/HDon/DSCKS/NBan/ds:Signature[@Id='proid']")]
+        [InlineData(92, "/HDon/DSCKS/NBan/ds:Signature")]
+        public void SignXmlWithTheTokenSignsWhereTheStoreCertificateDoes(int standard, string place)
+        {
+            var result = SignWithPin(HoaDonTests.Request(Api.TokenSerial, standard), Api.TokenPin);
+
+            Assert.Equal(FileStatus.Signed, result.Status);
+            Assert.Single(HoaDonTests.Signatures(result.XmlData, place));
+            Assert.Equal("True", HoaDonTests.Verify(result.XmlData));
+        }
+
+        [Fact]
+        public void AWrongPinIsAskedForAgain()
+        {
+            var result = SignWithPin(HoaDonTests.Request(Api.TokenSerial, 92), "000000", Api.TokenPin);
+
+            Assert.Equal(FileStatus.Signed, result.Status);
+        }
+
+        [Fact]
+        public void ACancelledPinDialogEndsWithItsMessage()
+        {
+            LogOut();
+            var answered = Dialogs.Answer<frm_Password>(form => Dialogs.Click(form, "btnCancel"));
+            var result = Api.Post<XmlSignInfo_Bill>("HoaDon/SignXml", HoaDonTests.Request(Api.TokenSerial, 92));
+            answered.Wait();
+
+            Assert.Equal(FileStatus.Error, result.Status);
+            Assert.Equal("Đã hủy nhập mã PIN, hóa đơn chưa được ký.", result.Message);
+        }
+
+        [Fact]
+        public void SignPdf2SignsWithTheTokensKey()
+        {
+            // As the token's driver does on Windows, its certificate (without the key) stands in the user's store.
+            var cert = new X509Certificate2(System.IO.Path.Combine(Api.Certs, "token.der"));
+            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(cert);
+            try
+            {
+                LogOut();
+                var answered = Dialogs.EnterPin(Api.TokenPin);
+                string message = "";
+                string signed = new PdfSigner().SignPdf2(Convert.ToBase64String(PdfTests.Pdf(1)), DateTime.Now, ref message, Api.TokenSerial);
+                answered.Wait();
+
+                var pkcs7 = PdfTests.Signature(Convert.FromBase64String(signed), out AcroFields fields);
+                Assert.Equal(Api.TokenSerial, pkcs7.SigningCertificate.SerialNumber.ToString(16).ToUpper());
+            }
+            finally
+            {
+                store.Remove(cert);
+                store.Close();
+            }
+        }
+
+        private static string Reset(string pin, string newPin, string serial)
+        {
+            return Api.Client.GetStringAsync("Info/Reset?pin=" + pin + "&newpin=" + newPin + "&serial=" + serial).Result;
+        }
+
+        [Fact]
+        public void ResetChangesTheTokensPin()
+        {
+            Assert.NotEqual("0", Reset("000000", "654321", Api.TokenSerial));
+            Assert.NotEqual("0", Reset(Api.TokenPin, "654321", "0BADC0DE"));
+            Assert.Equal("0", Reset(Api.TokenPin, "654321", Api.TokenSerial));
+            try
+            {
+                Assert.Equal(FileStatus.Signed, SignWithPin(HoaDonTests.Request(Api.TokenSerial, 92), "654321").Status);
+            }
+            finally
+            {
+                Assert.Equal("0", Reset("654321", Api.TokenPin, Api.TokenSerial));
+            }
+        }
+    }
+}
