@@ -89,8 +89,8 @@ namespace CyteMex.Tests
 
         [Theory]
         [InlineData("future date", "Thời gian ký không được phép lớn hơn ngày hiện tại.")]
-        [InlineData("unknown serial", "Không tìm thấy chứng thư số hợp lệ 0BADC0DE. ")]
-        [InlineData("expired certificate", "Không tìm thấy chứng thư số hợp lệ {expired}. ")]
+        [InlineData("unknown serial", "Không tìm thấy chứng thư số hợp lệ 0BADC0DE.")]
+        [InlineData("expired certificate", "Không tìm thấy chứng thư số hợp lệ {expired}.")]
         public void SignXmlAnswersAnErrorWithItsMessage(string fault, string message)
         {
             var request = Request(fault == "unknown serial" ? "0BADC0DE" : fault == "expired certificate" ? Api.ExpiredSerial : Api.StoreSerial, 92);

@@ -26,7 +26,7 @@ namespace CyteMex.Host.Services
 
             SignedSession session = SignedSession.getSession(certSerial, signDate);
             if (session == null || session.Session == null)
-                throw new SignException("Không tìm thấy chứng thư số hợp lệ " + certSerial + ". " + session?.Message);
+                throw new SignException(("Không tìm thấy chứng thư số hợp lệ " + certSerial + ". " + session?.Message).Trim());
             if (session.Login() == SignedSession.Resp.Canceled)
                 throw new SignException("Đã hủy nhập mã PIN, hóa đơn chưa được ký.");
             return xmlSign.SignPKCS(xmlData, typeSign, session, standard, nodeToSign, signNode, signDate);
