@@ -14,12 +14,13 @@ namespace CyteMex.Host
         private static readonly ILog _logger = LogManager.GetLogger(typeof(Program).Name);
 
         /// <summary>
-        /// Serves the API on the ServerUrl of App.config, then runs the Windows Forms loop so that
-        /// dialogs and Application.Restart work.
+        /// Configures log4net from App.config and serves the API on its ServerUrl, then runs the
+        /// Windows Forms loop so that dialogs and Application.Restart work.
         /// </summary>
         [STAThread]
         public static void Main()
         {
+            log4net.Config.XmlConfigurator.Configure();
             Start(ConfigurationManager.AppSettings["ServerUrl"] ?? "http://localhost:8088/");
             Application.Run();
         }
@@ -31,6 +32,7 @@ namespace CyteMex.Host
         public static HttpListener Start(string url)
         {
             var config = new HttpConfiguration();
+            config.EnableCors();
             config.Routes.MapHttpRoute("DefaultApi", "api/{controller}/{action}");
             var invoker = new HttpMessageInvoker(new HttpServer(config));
             var listener = new HttpListener();
