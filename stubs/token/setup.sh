@@ -78,27 +78,29 @@ newkey() {  # RSA 2048 key with full-length d (and p, q, dp, dq, qinv, to be saf
   done
   return 1
 }
-issue() {   # name serial CN start end
+issue() {   # name serial CN start end [tax code]
   newkey "$1.key"
   openssl req -new -key "$1.key" -sha256 -out "$1.csr" \
-    -subj "$SUBJ/CN=$3/UID=MST:0101234567" >>"$LOG" 2>&1
+    -subj "$SUBJ/CN=$3/UID=MST:${6:-0101234567}" >>"$LOG" 2>&1
   echo "$2" >ca.serial   # openssl ca has no -set_serial: the serial file fixes it
   openssl ca -batch -config ca.cnf -extensions usr -notext -in "$1.csr" -out "$1.crt" \
     -startdate "$(d "$4")" -enddate "$(d "$5")" >>"$LOG" 2>&1
 }
 issue store   "$S_STORE"   "Cong ty Thu nghiem"        "1 day ago"   "2 years"
 issue expired "$S_EXPIRED" "Cong ty Thu nghiem Het han" "2 years ago" "1 year ago"
-issue token   "$S_TOKEN"   "Nguoi ky Token"            "1 day ago"   "2 years"
+issue token   "$S_TOKEN"   "Nguoi ky Token"            "1 day ago"   "2 years"  0107654321
 openssl ca -batch -config ca.cnf -gencrl -crldays 3650 -out ca.crl.pem >>"$LOG" 2>&1
 openssl crl -in ca.crl.pem -outform DER -out ca.crl   # certmgr wants DER named *.crl
 
-# 2. Mono CurrentUser stores of HOME=DIR/home: user certs with keys in My, CA + CRL in Trust/Root.
+# 2. Mono CurrentUser stores of HOME=DIR/home: user certs with keys in My, CA + CRL in Trust/Root,
+# and the token's certificate without its key in My, as the token's driver puts it there on Windows.
 for n in store expired; do
   # no -certfile ca.crt: certmgr would add the CA to My as well
   openssl pkcs12 -export -inkey "$n.key" -in "$n.crt" -passout "pass:$PWD_PFX" \
     -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -out "$n.pfx"
   HOME=$D/home certmgr -add -c -p "$PWD_PFX" My "$n.pfx" >>"$LOG" 2>&1
 done
+HOME=$D/home certmgr -add -c My token.crt >>"$LOG" 2>&1
 HOME=$D/home certmgr -add -c Trust ca.crt >>"$LOG" 2>&1
 HOME=$D/home certmgr -add -crl Trust ca.crl >>"$LOG" 2>&1
 # No separate Root add: Mono maps StoreName.Root to this same Trust store.

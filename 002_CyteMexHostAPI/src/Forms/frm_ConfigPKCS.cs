@@ -14,8 +14,8 @@ namespace CyteMex.Host.Forms
 
         /// <summary>
         /// Changes the PIN of the token that holds the certificate with this serial, trying each
-        /// PKCS#11 library of PKCS11.list. Returns 0 when done, else the token's error code (a wrong
-        /// PIN, a slot it cannot open) or 1 when no token holds the serial.
+        /// PKCS#11 library of PKCS11.list, past slots that cannot be opened (a blank token). Returns 0
+        /// when done, else the token's error code (a wrong PIN) or 1 when no token holds the serial.
         /// </summary>
         public int Reset(string pin, string newPin, string serial)
         {
@@ -27,7 +27,17 @@ namespace CyteMex.Host.Forms
                     IPkcs11Library library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, dll, AppType.MultiThreaded);
                     foreach (ISlot slot in library.GetSlotList(SlotsType.WithTokenPresent))
                     {
-                        using (ISession session = slot.OpenSession(SessionType.ReadWrite))
+                        ISession opened;
+                        try
+                        {
+                            opened = slot.OpenSession(SessionType.ReadWrite);
+                        }
+                        catch (Pkcs11Exception ex)
+                        {
+                            _logger.Error("Reset PIN: slot " + slot.SlotId + ": " + ex.Message);
+                            continue;
+                        }
+                        using (ISession session = opened)
                         {
                             if (!HoldsSerial(session, serial))
                                 continue;

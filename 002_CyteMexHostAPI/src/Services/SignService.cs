@@ -13,15 +13,15 @@ namespace CyteMex.Host.Services
     {
         /// <summary>
         /// Signs the Base64 invoice XML for the standard (32, 68, 78, 92) and returns it in Base64:
-        /// with the user's store certificate when one passes for the date, else on the USB token
-        /// after the PIN dialog.
+        /// with the user's store certificate when one with its private key passes for the date, else
+        /// on the USB token after the PIN dialog.
         /// </summary>
         public string KyHoaDon(string certSerial, DateTime signDate, string xmlData, int typeSign, int standard, string nodeToSign, string signNode)
         {
             string message = "";
             XmlSign xmlSign = new XmlSign();
             X509Certificate2 cert = DigitalCertificateInfo.GetFirstCert(certSerial, signDate);
-            if (cert != null)
+            if (cert != null && cert.HasPrivateKey)
                 return xmlSign.SignXml(cert, xmlData, typeSign, signDate, standard, ref message, nodeToSign, signNode);
 
             SignedSession session = SignedSession.getSession(certSerial, signDate);
