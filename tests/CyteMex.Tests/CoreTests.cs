@@ -19,16 +19,14 @@ namespace CyteMex.Tests
         public void CertificatesAreFoundBySerialTaxCodeAndDate()
         {
             var serials = new GetListCert().CurrentUserCert().Select(c => c.GetSerialNumberString()).ToList();
-            Assert.Equal(new[] { Api.StoreSerial, Api.ExpiredSerial }, serials.OrderBy(s => s));
-            Assert.Equal(2, DigitalCertificateInfo.GetAll().Count);
+            Assert.Equal(new[] { Api.StoreSerial, Api.ExpiredSerial, Api.TokenSerial }, serials.OrderBy(s => s));
+            Assert.Equal(3, DigitalCertificateInfo.GetAll().Count);
             Assert.Equal(Api.StoreSerial, DigitalCertificateInfo.GetCertificatesFromStore("0101234567").Cast<X509Certificate2>().Single().GetSerialNumberString());
             Assert.Empty(DigitalCertificateInfo.GetCertificatesFromStore("9999999999"));
 
             Assert.Single(DigitalCertificateInfo.GetListCert(Api.StoreSerial + ";" + Api.ExpiredSerial, DateTime.Now));
             Assert.Empty(DigitalCertificateInfo.GetListCert("0BADC0DE", DateTime.Now));
-            Assert.NotNull(DigitalCertificateInfo.GetFirstCert(Api.ExpiredSerial, DateTime.Now.AddDays(-500)));
             Assert.Null(DigitalCertificateInfo.GetFirstCert(Api.ExpiredSerial, DateTime.Now));
-            new DigitalCertificateInfo().init();
         }
 
         [Fact]

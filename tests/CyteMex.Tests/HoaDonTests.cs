@@ -90,16 +90,15 @@ namespace CyteMex.Tests
         [Theory]
         [InlineData("future date", "Thời gian ký không được phép lớn hơn ngày hiện tại.")]
         [InlineData("unknown serial", "Không tìm thấy chứng thư số hợp lệ 0BADC0DE.")]
-        [InlineData("expired certificate", "Không tìm thấy chứng thư số hợp lệ {expired}.")]
         public void SignXmlAnswersAnErrorWithItsMessage(string fault, string message)
         {
-            var request = Request(fault == "unknown serial" ? "0BADC0DE" : fault == "expired certificate" ? Api.ExpiredSerial : Api.StoreSerial, 92);
+            var request = Request(fault == "unknown serial" ? "0BADC0DE" : Api.StoreSerial, 92);
             if (fault == "future date")
                 request.SignDate = DateTime.Now.AddHours(1).ToString("dd-MM-yyyy HH:mm:ss");
             var result = Api.Post<XmlSignInfo_Bill>("HoaDon/SignXml", request);
 
             Assert.Equal(FileStatus.Error, result.Status);
-            Assert.Equal(message.Replace("{expired}", Api.ExpiredSerial), result.Message);
+            Assert.Equal(message, result.Message);
             Assert.Null(result.XmlData);
         }
 

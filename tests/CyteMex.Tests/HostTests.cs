@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading;
 using CyteMex.Host;
 using Xunit;
@@ -21,15 +23,37 @@ namespace CyteMex.Tests
         }
 
         [Fact]
-        public void UpdateQuanovoSignStartsTheProgramAgain()
+        public void APreflightIsAnsweredFromTheControllersCorsAttribute()
         {
-            // The exe as users start it, on App.config's URL.
+            var request = new HttpRequestMessage(HttpMethod.Options, "HoaDon/SignXml");
+            request.Headers.Add("Origin", "http://localhost:8089");
+            request.Headers.Add("Access-Control-Request-Method", "POST");
+            request.Headers.Add("Access-Control-Request-Headers", "content-type");
+            var response = Api.Client.SendAsync(request).Result;
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
+            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
+        }
+
+        [Fact]
+        public void TheStartedProgramLogsAndUpdateQuanovoSignStartsItAgain()
+        {
+            // The exe as users start it, with its App.config pointed at a URL of its own.
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CyteMex.Host.exe");
-            var client = new HttpClient { BaseAddress = new Uri("http://localhost:8088/api/") };
+            File.WriteAllText(exe + ".config", File.ReadAllText(exe + ".config").Replace("http://localhost:8088/", "http://localhost:18089/"));
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CyteMex.log");
+            File.Delete(log);
+            var client = new HttpClient { BaseAddress = new Uri("http://localhost:18089/api/") };
             var first = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false });
             try
             {
                 Assert.Equal("\"1.0.0.0\"", WaitForVersion(client));
+                var unknown = new StringContent("{\"CertSerial\":\"0BADC0DE\",\"XmlData\":\"\"}", Encoding.UTF8, "application/json");
+                client.PostAsync("HoaDon/SignXml", unknown).Wait();
+                using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    Assert.Contains(reader.ReadToEnd().Split('\n'), line => line.Contains("ERROR") && line.Contains("0BADC0DE"));
                 client.PostAsync("HoaDon/UpdateQuanovoSign", new StringContent("")).Wait();
                 Assert.True(first.WaitForExit(30000));
                 Assert.Equal("\"1.0.0.0\"", WaitForVersion(client));

@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using CyteMex.Core.Common;
 using CyteMex.Core.Sign;
@@ -77,27 +76,14 @@ namespace CyteMex.Tests
         [Fact]
         public void SignPdf2SignsWithTheTokensKey()
         {
-            // As the token's driver does on Windows, its certificate (without the key) stands in the user's store.
-            var cert = new X509Certificate2(System.IO.Path.Combine(Api.Certs, "token.der"));
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadWrite);
-            store.Add(cert);
-            try
-            {
-                LogOut();
-                var answered = Dialogs.EnterPin(Api.TokenPin);
-                string message = "";
-                string signed = new PdfSigner().SignPdf2(Convert.ToBase64String(PdfTests.Pdf(1)), DateTime.Now, ref message, Api.TokenSerial);
-                answered.Wait();
+            LogOut();
+            var answered = Dialogs.EnterPin(Api.TokenPin);
+            string message = "";
+            string signed = new PdfSigner().SignPdf2(Convert.ToBase64String(PdfTests.Pdf(1)), DateTime.Now, ref message, Api.TokenSerial);
+            answered.Wait();
 
-                var pkcs7 = PdfTests.Signature(Convert.FromBase64String(signed), out AcroFields fields);
-                Assert.Equal(Api.TokenSerial, pkcs7.SigningCertificate.SerialNumber.ToString(16).ToUpper());
-            }
-            finally
-            {
-                store.Remove(cert);
-                store.Close();
-            }
+            var pkcs7 = PdfTests.Signature(Convert.FromBase64String(signed), out AcroFields fields);
+            Assert.Equal(Api.TokenSerial, pkcs7.SigningCertificate.SerialNumber.ToString(16).ToUpper());
         }
 
         private static string Reset(string pin, string newPin, string serial)
@@ -108,8 +94,8 @@ namespace CyteMex.Tests
         [Fact]
         public void ResetChangesTheTokensPin()
         {
-            Assert.NotEqual("0", Reset("000000", "654321", Api.TokenSerial));
-            Assert.NotEqual("0", Reset(Api.TokenPin, "654321", "0BADC0DE"));
+            Assert.Equal("160", Reset("000000", "654321", Api.TokenSerial));
+            Assert.Equal("1", Reset(Api.TokenPin, "654321", "0BADC0DE"));
             Assert.Equal("0", Reset(Api.TokenPin, "654321", Api.TokenSerial));
             try
             {
