@@ -4,7 +4,6 @@ using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
 using Org.BouncyCastle.Security;
 using System;
-using System.Collections.Generic;
 
 namespace CyteMex.Core.Sign
 {
@@ -37,20 +36,10 @@ namespace CyteMex.Core.Sign
             byte[] hash = DigestUtilities.CalculateDigest(hashAlgorithm.ToString(), message);
             byte[] digestInfo = Pkcs11SignedXml.CreateDigestInfo(hash, "2.16.840.1.101.3.4.2.1");
 
-            ISession token = session.Session;
-            // The key that carries the session's label, else any RSA private key, as Pkcs11SignedXml finds it.
-            List<IObjectAttribute> attributes = new List<IObjectAttribute>();
-            attributes.Add(token.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
-            attributes.Add(token.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
-            attributes.Add(token.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, session.Label));
-            var keys = token.FindAllObjects(attributes);
-            if (keys.Count == 0)
-            {
-                attributes.RemoveAt(2);
-                keys = token.FindAllObjects(attributes);
-            }
+            var keys = Pkcs11SignedXml.FindPrivateKeys(session, session.Label);
             if (keys.Count == 0)
                 throw new Exception("PKCS11 Key not found");
+            ISession token = session.Session;
             using (var mechanism = token.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS))
             {
                 return token.Sign(mechanism, keys[0], digestInfo);

@@ -134,21 +134,7 @@ namespace CyteMex.Core.Sign
 			}
 
             //Determine the key slot to be used
-            List<IObjectAttribute> attributes = new List<IObjectAttribute>();
-            // The first search is narrowed to RSA private keys whose label matches Label.
-            attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
-            attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
-            attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, Label));
-
-            var foundObject = session.Session.FindAllObjects(attributes);
-            // If no key carries the label, any RSA private key in the session becomes a candidate.
-            if (foundObject.Count == 0)
-            {
-                attributes = new List<IObjectAttribute>();
-                attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
-                attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
-                foundObject = session.Session.FindAllObjects(attributes);
-            }
+            var foundObject = FindPrivateKeys(session, Label);
             //Apply each key/slot
             foreach (IObjectHandle keyHandle in foundObject)
             {
@@ -173,29 +159,63 @@ namespace CyteMex.Core.Sign
                 throw new Exception("PKCS11 Key not found");
         }
         /// <summary>
+        /// The token's RSA private keys for the label, else all of its RSA private keys; the PDF
+        /// signature (Pkcs11RsaSignature2) takes its key the same way.
+        /// </summary>
+        internal static List<IObjectHandle> FindPrivateKeys(SignedSession session, string Label)
+        {
+            List<IObjectAttribute> attributes = new List<IObjectAttribute>();
+            // The first search is narrowed to RSA private keys whose label matches Label.
+            attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
+            attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
+            attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, Label));
+
+            var foundObject = session.Session.FindAllObjects(attributes);
+            // If no key carries the label, any RSA private key in the session becomes a candidate.
+            if (foundObject.Count == 0)
+            {
+                attributes = new List<IObjectAttribute>();
+                attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
+                attributes.Add(session.Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
+                foundObject = session.Session.FindAllObjects(attributes);
+            }
+            return foundObject;
+        }
+        /// <summary>
+        /// A private field of SignedXml by the framework's name, else by Mono's (CoreFX's) name for
+        /// the same member: "_" in place of a leading "m_", or before the name.
+        /// </summary>
+        private static FieldInfo SignedXmlField(string name)
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            return typeof(SignedXml).GetField(name, flags)
+                ?? typeof(SignedXml).GetField("_" + (name.StartsWith("m_") ? name.Substring(2) : name), flags);
+        }
+
+        /// <summary>
         /// Rebuilds the framework's SignedInfo canonicalization through its private members and
         /// returns the canonical bytes unhashed. Hashing is left to sign.
         /// </summary>
         private byte[] GetC14NXML(string prefix)
         {
             Type thisType = typeof(SignedXml);
-            // These member names belong to the framework's SignedXml internals; where one is
-            // absent, Mono's (CoreFX's) name for the same member is taken.
-            FieldInfo bCacheValidField = thisType.GetField("bCacheValid", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_bCacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
+            // These member names belong to the framework's SignedXml internals. If one is not
+            // found, the lookup returns null and the next use throws.
+            FieldInfo bCacheValidField = SignedXmlField("bCacheValid");
             bool cacheValid = (bool)bCacheValidField.GetValue(this);
             Type signedInfoType = typeof(SignedInfo);
             PropertyInfo cacheValidProperty = signedInfoType.GetProperty("CacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
             bool infoCacheValid = (bool)cacheValidProperty.GetValue(SignedInfo, null);
             FieldInfo _digestedSignedInfoField = thisType.GetField("_digestedSignedInfo", BindingFlags.NonPublic | BindingFlags.Instance);
 
-            FieldInfo m_containingDocumentField = thisType.GetField("m_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_containingDocumentField = SignedXmlField("m_containingDocument");
             XmlDocument doc = (XmlDocument)m_containingDocumentField.GetValue(this);
             string baseUri = (doc == null ? null : doc.BaseURI);
 
-            FieldInfo m_bResolverSetField = thisType.GetField("m_bResolverSet", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_bResolverSet", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_bResolverSetField = SignedXmlField("m_bResolverSet");
             bool m_bResolverSet = (bool)m_bResolverSetField.GetValue(this);
 
-            FieldInfo m_xmlResolverField = thisType.GetField("m_xmlResolver", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_xmlResolver", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_xmlResolverField = SignedXmlField("m_xmlResolver");
             XmlResolver xmlResolver = (XmlResolver)m_xmlResolverField.GetValue(this);
 
             // A resolver set by the caller wins. Otherwise URIs resolve through a secure resolver
@@ -211,7 +231,7 @@ namespace CyteMex.Core.Sign
             // prefix as the emitted signature.
             SetPrefix(prefix, el);
             XmlDocument inputData = (XmlDocument)preProcessElementInputMethod.Invoke(null, new object[] { el, resolver, baseUri });
-            FieldInfo m_contextField = thisType.GetField("m_context", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_context", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_contextField = SignedXmlField("m_context");
             MethodInfo getPropagatedAttributesMethod = thisUtilsType.GetMethod("GetPropagatedAttributes", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.NonPublic);
             object ctx = m_contextField.GetValue(this);
             // Namespace declarations inherited from the context element are added, so the
@@ -254,7 +274,7 @@ namespace CyteMex.Core.Sign
         byte[] GetC14NDigest(HashAlgorithm hash, string prefix)
         {
             Type thisType = typeof(SignedXml);
-            FieldInfo bCacheValidField = thisType.GetField("bCacheValid", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_bCacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo bCacheValidField = SignedXmlField("bCacheValid");
             bool cacheValid = (bool)bCacheValidField.GetValue(this);
             Type signedInfoType = typeof(SignedInfo);
             PropertyInfo cacheValidProperty = signedInfoType.GetProperty("CacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -264,14 +284,14 @@ namespace CyteMex.Core.Sign
             // Reset the cached SignedInfo value
             if (!cacheValid || !infoCacheValid)
             {
-                FieldInfo m_containingDocumentField = thisType.GetField("m_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo m_containingDocumentField = SignedXmlField("m_containingDocument");
                 XmlDocument doc = (XmlDocument)m_containingDocumentField.GetValue(this);
                 string baseUri = (doc == null ? null : doc.BaseURI);
 
-                FieldInfo m_bResolverSetField = thisType.GetField("m_bResolverSet", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_bResolverSet", BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo m_bResolverSetField = SignedXmlField("m_bResolverSet");
                 bool m_bResolverSet = (bool)m_bResolverSetField.GetValue(this);
 
-                FieldInfo m_xmlResolverField = thisType.GetField("m_xmlResolver", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_xmlResolver", BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo m_xmlResolverField = SignedXmlField("m_xmlResolver");
                 XmlResolver xmlResolver = (XmlResolver)m_xmlResolverField.GetValue(this);
 
                 XmlResolver resolver = (m_bResolverSet) ? xmlResolver : new XmlSecureResolver(new XmlUrlResolver(), baseUri);
@@ -283,7 +303,7 @@ namespace CyteMex.Core.Sign
                 XmlElement el = SignedInfo.GetXml();
                 SetPrefix(prefix, el);
                 XmlDocument inputData = (XmlDocument)preProcessElementInputMethod.Invoke(null, new object[] { el, resolver, baseUri });
-                FieldInfo m_contextField = thisType.GetField("m_context", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_context", BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo m_contextField = SignedXmlField("m_context");
                 MethodInfo getPropagatedAttributesMethod = thisUtilsType.GetMethod("GetPropagatedAttributes", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.NonPublic);
                 object ctx = m_contextField.GetValue(this);
                 object attrs = (ctx == null ? null : getPropagatedAttributesMethod.Invoke(null, new object[] { ctx }));
@@ -319,11 +339,11 @@ namespace CyteMex.Core.Sign
             ArrayList references = SignedInfo.References;
 
             Type thisType = typeof(SignedXml);
-            FieldInfo m_refProcessedField = thisType.GetField("m_refProcessed", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_refProcessed", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_refProcessedField = SignedXmlField("m_refProcessed");
             // The processed and level arrays must be fresh and sized to the current reference
             // count for the sort below.
             m_refProcessedField.SetValue(this, new bool[references.Count]);
-            FieldInfo m_refLevelCacheField = thisType.GetField("m_refLevelCache", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_refLevelCache", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_refLevelCacheField = SignedXmlField("m_refLevelCache");
             m_refLevelCacheField.SetValue(this, new int[references.Count]);
 
             Assembly ayXmlDSig = Assembly.Load("System.Security, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
@@ -355,7 +375,7 @@ namespace CyteMex.Core.Sign
                 thisNodeListAddMethod.Invoke(nodeList, new object[] { objectXmlElement });
             }
 
-            FieldInfo m_containingDocumentField = thisType.GetField("m_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance) ?? thisType.GetField("_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo m_containingDocumentField = SignedXmlField("m_containingDocument");
             Type thisReferenceType = typeof(Reference);
             MethodInfo thisUpdateHashValueMethod = thisReferenceType.GetMethod("UpdateHashValue", BindingFlags.NonPublic | BindingFlags.Instance);
             foreach (Reference reference in sortedRefList)
