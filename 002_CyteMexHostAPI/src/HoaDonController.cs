@@ -19,7 +19,6 @@ using CyteMex.Host.Helpers;
 
 namespace CyteMex.Host.API
 {
-    [EnableCors(origins: "*", headers: "*", methods: "*")]
     public class HoaDonController : ApiController
     {
         /// <summary>

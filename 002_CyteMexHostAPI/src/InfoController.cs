@@ -10,7 +10,6 @@ using System.Reflection;
 
 namespace CyteMex.Host.API
 {
-    [EnableCors(origins: "*", headers: "*", methods: "*")]
     public class InfoController : ApiController
     {
 

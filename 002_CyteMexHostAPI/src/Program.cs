@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Web.Http;
+using System.Web.Http.Cors;
 using System.Windows.Forms;
 
 namespace CyteMex.Host
@@ -27,12 +28,13 @@ namespace CyteMex.Host
 
         /// <summary>
         /// Routes api/{controller}/{action} through Web API's HttpServer, fed by an HttpListener
-        /// on url. Each request runs on a thread of its own, so an open dialog holds up no other.
+        /// on url, and lets the pages of the CorsOrigins setting read its answers. Each request
+        /// runs on a thread of its own, so an open dialog holds up no other.
         /// </summary>
         public static HttpListener Start(string url)
         {
             var config = new HttpConfiguration();
-            config.EnableCors();
+            config.EnableCors(new EnableCorsAttribute(ConfigurationManager.AppSettings["CorsOrigins"] ?? "", "*", "*"));
             config.Routes.MapHttpRoute("DefaultApi", "api/{controller}/{action}");
             var invoker = new HttpMessageInvoker(new HttpServer(config));
             var listener = new HttpListener();

@@ -13,7 +13,6 @@ using System.Globalization;
 
 namespace CyteMex.Host.API
 {
-    [EnableCors(origins: "*", headers: "*", methods: "*")]
     public class QuanovoBHXHController : ApiController
     {
         ISession session = null;

@@ -1,12 +1,11 @@
 // Stand-in for System.Web.Http.Cors (Microsoft.AspNet.WebApi.Cors, which no registry here serves):
-// only the attribute that the controllers carry, as an action filter that adds the CORS headers,
-// and config.EnableCors(), which answers a preflight from the attribute of the action's controller.
+// only the attribute, as an action filter that adds the CORS headers for an allowed origin, and
+// config.EnableCors(policy), which makes it the policy of every controller and answers preflights.
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Http.Controllers;
 using System.Web.Http.Filters;
 
 namespace System.Web.Http.Cors
@@ -30,19 +29,34 @@ namespace System.Web.Http.Cors
             var response = actionExecutedContext.Response;
             if (response == null)
                 return;
-            AddHeaders(response);
+            AddHeaders(actionExecutedContext.Request, response);
         }
 
-        internal void AddHeaders(HttpResponseMessage response)
+        /// <summary>
+        /// Adds the headers when the request's Origin is allowed: any for "*", else one of the
+        /// comma-separated origins, which is echoed. Answers whether it was allowed.
+        /// </summary>
+        internal bool AddHeaders(HttpRequestMessage request, HttpResponseMessage response)
         {
-            response.Headers.Add("Access-Control-Allow-Origin", origins);
+            string origin = request.Headers.Contains("Origin") ? request.Headers.GetValues("Origin").First() : null;
+            if (origins != "*" && !origins.Split(',').Select(o => o.Trim()).Contains(origin, StringComparer.OrdinalIgnoreCase))
+                return false;
+            response.Headers.Add("Access-Control-Allow-Origin", origins == "*" ? "*" : origin);
             response.Headers.Add("Access-Control-Allow-Headers", headers);
             response.Headers.Add("Access-Control-Allow-Methods", methods);
+            return true;
         }
     }
 
     internal class CorsPreflightHandler : DelegatingHandler
     {
+        private readonly EnableCorsAttribute policy;
+
+        public CorsPreflightHandler(EnableCorsAttribute policy)
+        {
+            this.policy = policy;
+        }
+
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             if (request.Method != HttpMethod.Options || !request.Headers.Contains("Origin") || !request.Headers.Contains("Access-Control-Request-Method"))
@@ -56,8 +70,8 @@ namespace System.Web.Http.Cors
                 request.SetRouteData(route);
                 try
                 {
-                    HttpControllerDescriptor controller = config.Services.GetHttpControllerSelector().SelectController(request);
-                    cors = controller.GetCustomAttributes<EnableCorsAttribute>().FirstOrDefault();
+                    config.Services.GetHttpControllerSelector().SelectController(request);
+                    cors = policy;
                 }
                 catch (HttpResponseException)
                 {
@@ -67,7 +81,8 @@ namespace System.Web.Http.Cors
                 return base.SendAsync(request, cancellationToken);
 
             var response = request.CreateResponse(HttpStatusCode.OK);
-            cors.AddHeaders(response);
+            if (!cors.AddHeaders(request, response))
+                response = request.CreateErrorResponse(HttpStatusCode.BadRequest, "The origin is not allowed.");
             return Task.FromResult(response);
         }
     }
@@ -77,10 +92,11 @@ namespace System.Web.Http
 {
     public static class CorsHttpConfigurationExtensions
     {
-        /// <summary>Answers CORS preflights for controllers that carry [EnableCors].</summary>
-        public static void EnableCors(this HttpConfiguration httpConfiguration)
+        /// <summary>The policy of every controller, for its responses and its CORS preflights.</summary>
+        public static void EnableCors(this HttpConfiguration httpConfiguration, Cors.EnableCorsAttribute defaultPolicyProvider)
         {
-            httpConfiguration.MessageHandlers.Add(new Cors.CorsPreflightHandler());
+            httpConfiguration.Filters.Add(defaultPolicyProvider);
+            httpConfiguration.MessageHandlers.Add(new Cors.CorsPreflightHandler(defaultPolicyProvider));
         }
     }
 }

@@ -22,19 +22,31 @@ namespace CyteMex.Tests
             Assert.Equal("\"" + typeof(Program).Assembly.GetName().Version + "\"", version);
         }
 
-        [Fact]
-        public void APreflightIsAnsweredFromTheControllersCorsAttribute()
+        [Theory]
+        [InlineData("http://localhost:8089", HttpStatusCode.OK)]
+        [InlineData("http://elsewhere.example", HttpStatusCode.BadRequest)]
+        public void APreflightIsAnsweredOnlyForAnOriginOfTheCorsOriginsSetting(string origin, HttpStatusCode status)
         {
             var request = new HttpRequestMessage(HttpMethod.Options, "HoaDon/SignXml");
-            request.Headers.Add("Origin", "http://localhost:8089");
+            request.Headers.Add("Origin", origin);
             request.Headers.Add("Access-Control-Request-Method", "POST");
             request.Headers.Add("Access-Control-Request-Headers", "content-type");
             var response = Api.Client.SendAsync(request).Result;
+            var version = new HttpRequestMessage(HttpMethod.Get, "Info/Version");
+            version.Headers.Add("Origin", origin);
+            var answer = Api.Client.SendAsync(version).Result;
 
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal(status, response.StatusCode);
+            if (status != HttpStatusCode.OK)
+            {
+                Assert.False(response.Headers.Contains("Access-Control-Allow-Origin"));
+                Assert.False(answer.Headers.Contains("Access-Control-Allow-Origin"));
+                return;
+            }
+            Assert.Equal(origin, response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
             Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
+            Assert.Equal(origin, answer.Headers.GetValues("Access-Control-Allow-Origin").Single());
         }
 
         [Fact]
