@@ -11,6 +11,7 @@ using ChromiumHtmlToPdf.Service;
 using CertificateInfo = CyteMex.Host.Common.CertificateInfo;
 using ChromiumHtmlToPdf.Settings;
 using System.IO;
+using System.Threading;
 using CyteMex.Core.Common;
 using System.Security.Cryptography.X509Certificates;
 using CyteMex.Core.Sign;
@@ -254,11 +255,12 @@ namespace CyteMex.Host.API
                             else
                             {
                                 signinfo.Status = FileStatus.Error;
-                                signinfo.FileData = "";
                                 signinfo.ErrorDetail = status;
                             }
 
                         }
+                        if (signinfo.Status == FileStatus.Error)
+                            signinfo.FileData = "";
                     }
                     else
                     {
@@ -349,7 +351,7 @@ namespace CyteMex.Host.API
 
             try
             {
-                if (count++ > 1)
+                if (Interlocked.Increment(ref count) > 2)
                     _logger.Error("Thread HtmlToPdf: " + count.ToString());
                 if (count > 5)
                 {
@@ -385,7 +387,6 @@ namespace CyteMex.Host.API
                              throw;
                     }
                 }
-                count--;
                 if (files.Count == 1)
                     input.filedata = Convert.ToBase64String(files[0]);
                 else
@@ -397,6 +398,10 @@ namespace CyteMex.Host.API
             catch (Exception ex)
             {
                 _logger.Error("HtmlToPdf - get pdf : " + ex.Message);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref count);
             }
             return input;
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using CyteMex.Host.API;
 using CyteMex.Core.Sign;
 using CyteMex.Host.Common;
 using CyteMex.Host.Models.BaoHiem;
@@ -28,6 +30,18 @@ namespace CyteMex.Tests
             Assert.Equal(2, reader.NumberOfPages);
             Assert.Equal(595, reader.GetPageSize(2).Width, 0);
             Assert.Equal(420, reader.GetPageSize(2).Height, 0);
+        }
+
+        [Fact]
+        public void HtmlToPdfV2WhosePagesFailIsNoLongerCounted()
+        {
+            Api.Post<ConvertHtmlToPdfCytemexInput>("HoaDon/HtmlToPdfV2", new ConvertHtmlToPdfCytemexInput
+            {
+                xslt = Api.Base64(Xslt),
+                lstxml = new List<string> { Api.Base64(Api.Invoice), Api.Base64(Api.Invoice) }
+            });
+
+            Assert.Equal(0, typeof(HoaDonController).GetField("count", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         }
 
         private const string Declaration = "<?xml version=\"1.0\" encoding=\"utf-8\"?><Hoso><NoiDung Id=\"ND1\"><MaDonVi>TA1234</MaDonVi></NoiDung><CKy_Dvi /></Hoso>";
