@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Xml;
 using CyteMex.Host.Common;
 using Xunit;
@@ -32,11 +33,13 @@ namespace CyteMex.Tests
         [InlineData(92, "/HDon/DSCKS/NMua/ds:Signature")]
         public void SignXmlSignsEachStandardWhereItsSignatureBelongs(int standard, string place)
         {
+            File.Delete("Output.xml");
             var result = Api.Post<XmlSignInfo_Bill>("HoaDon/SignXml", Request(Api.StoreSerial, standard, 2));
 
             Assert.Equal(FileStatus.Signed, result.Status);
             Assert.Single(Signatures(result.XmlData, place));
             Assert.Equal("True", Verify(result.XmlData));
+            Assert.False(File.Exists("Output.xml"));
         }
 
         public static XmlNodeList Signatures(string xmlData, string xpath)

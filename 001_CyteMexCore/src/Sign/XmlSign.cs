@@ -97,9 +97,16 @@ namespace CyteMex.Core.Sign
             string infilepath = Path.Combine(appdata, Guid.NewGuid().ToString());
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             File.WriteAllBytes(infilepath, Convert.FromBase64String(fileData));
-            using (XmlReader xreader = XmlReader.Create(infilepath))
+            try
             {
-                doc.Load(xreader);
+                using (XmlReader xreader = XmlReader.Create(infilepath))
+                {
+                    doc.Load(xreader);
+                }
+            }
+            finally
+            {
+                File.Delete(infilepath);
             }
             Pkcs11SignedXml signedXml = new Pkcs11SignedXml(doc, session)
             {                
@@ -131,7 +138,6 @@ namespace CyteMex.Core.Sign
 
             byte[] orgData = Encoding.UTF8.GetBytes(doc.OuterXml);
             string data64 = Convert.ToBase64String(orgData);
-            File.Delete(infilepath);
             return data64;
         }
 
@@ -147,9 +153,16 @@ namespace CyteMex.Core.Sign
 
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             File.WriteAllBytes(infilepath, Convert.FromBase64String(fileData));
-            using (XmlReader xreader = XmlReader.Create(infilepath))
+            try
             {
-                doc.Load(xreader);
+                using (XmlReader xreader = XmlReader.Create(infilepath))
+                {
+                    doc.Load(xreader);
+                }
+            }
+            finally
+            {
+                File.Delete(infilepath);
             }
             XmlNode roomNode = doc.DocumentElement.SelectSingleNode(DSCKS);
             if (roomNode == null)
@@ -202,7 +215,6 @@ namespace CyteMex.Core.Sign
             byte[] orgData = Encoding.UTF8.GetBytes(doc.OuterXml);
             string data64 = Convert.ToBase64String(orgData);
 
-            File.Delete(infilepath);
             return data64;
         }
 
@@ -217,6 +229,7 @@ namespace CyteMex.Core.Sign
             XmlNode signatureNode = doc.SelectSingleNode(signNote_Name);
 
             XmlNode signNode = doc.GetElementsByTagName(nodesigned).Item(0);
+            string signId = ((XmlElement)signNode).GetAttribute("Id");
             Pkcs11SignedXml signedXml = new Pkcs11SignedXml((XmlElement)signNode, session);
 
             signedXml.Signature.Id = "proid";
@@ -224,7 +237,7 @@ namespace CyteMex.Core.Sign
             AddSignaturePropertyTT78Pkcs(doc, signedXml, session.Certfiticate, signDate);
 
             Reference reference = new Reference();
-            reference.Uri = "#SignData";
+            reference.Uri = string.IsNullOrWhiteSpace(signId) ? "" : "#" + signId;
 
             XmlDsigEnvelopedSignatureTransform xmlDsigEnvelopedSignatureTransform = new XmlDsigEnvelopedSignatureTransform(true);
             reference.AddTransform(xmlDsigEnvelopedSignatureTransform);
@@ -378,7 +391,6 @@ namespace CyteMex.Core.Sign
             signedXml.ComputeSignature();
 
             Signature.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
-            doc.Save("Output.xml");
             byte[] orgData = Encoding.UTF8.GetBytes(doc.OuterXml);
             string data64 = Convert.ToBase64String(orgData);
 
@@ -417,9 +429,16 @@ namespace CyteMex.Core.Sign
             string infilepath = Path.Combine(appdata, Guid.NewGuid().ToString());
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             File.WriteAllBytes(infilepath, Convert.FromBase64String(fileData));
-            using (XmlReader xreader = XmlReader.Create(infilepath))
+            try
             {
-                doc.Load(xreader);
+                using (XmlReader xreader = XmlReader.Create(infilepath))
+                {
+                    doc.Load(xreader);
+                }
+            }
+            finally
+            {
+                File.Delete(infilepath);
             }
 
             SignedXml signedXml = new SignedXml(doc) { SigningKey = cert.PrivateKey };
@@ -451,7 +470,6 @@ namespace CyteMex.Core.Sign
 
             byte[] orgData = Encoding.UTF8.GetBytes(doc.OuterXml);
             string data64 = Convert.ToBase64String(orgData);
-            File.Delete(infilepath);
             return data64;
         }
         private string SignXmlTT68(X509Certificate2 cert, string fileData, int typeSign, ref string message)
@@ -466,9 +484,16 @@ namespace CyteMex.Core.Sign
             
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             File.WriteAllBytes(infilepath, Convert.FromBase64String(fileData));
-            using (XmlReader xreader = XmlReader.Create(infilepath))
+            try
             {
-                doc.Load(xreader);
+                using (XmlReader xreader = XmlReader.Create(infilepath))
+                {
+                    doc.Load(xreader);
+                }
+            }
+            finally
+            {
+                File.Delete(infilepath);
             }
             XmlNode roomNode = doc.DocumentElement.SelectSingleNode(DSCKS);
             if (roomNode == null)
@@ -515,7 +540,6 @@ namespace CyteMex.Core.Sign
             byte[] orgData = Encoding.UTF8.GetBytes(doc.OuterXml);
             string data64 = Convert.ToBase64String(orgData);
 
-            File.Delete(infilepath);
             return data64;
         }
         private bool CheckXmlTT68(string fileData)
