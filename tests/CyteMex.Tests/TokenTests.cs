@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using CyteMex.Core.Common;
 using CyteMex.Core.Sign;
@@ -6,6 +9,7 @@ using CyteMex.Host.Common;
 using CyteMex.Host.Forms;
 using iTextSharp.text.pdf;
 using Net.Pkcs11Interop.Common;
+using Net.Pkcs11Interop.HighLevelAPI;
 using Xunit;
 
 namespace CyteMex.Tests
@@ -46,11 +50,43 @@ namespace CyteMex.Tests
         [InlineData(92, "/HDon/DSCKS/NBan/ds:Signature")]
         public void SignXmlWithTheTokenSignsWhereTheStoreCertificateDoes(int standard, string place)
         {
-            var result = SignWithPin(HoaDonTests.Request(Api.TokenSerial, standard), Api.TokenPin);
+            var request = HoaDonTests.Request(Api.TokenSerial, standard);
+            request.XmlData = Api.Base64(Api.Invoice.Replace("SignData", "HD1"));
+            var result = SignWithPin(request, Api.TokenPin);
 
             Assert.Equal(FileStatus.Signed, result.Status);
             Assert.Single(HoaDonTests.Signatures(result.XmlData, place));
             Assert.Equal("True", HoaDonTests.Verify(result.XmlData));
+        }
+
+        [Fact]
+        public void SignPkcsRefusesACertificateWhoseKeyIsNotOnTheToken()
+        {
+            // The token holds a second certificate, the expired one, without its key.
+            var factories = new Pkcs11InteropFactories();
+            var library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, "etpkcs11.dll", AppType.MultiThreaded);
+            using (ISession session = library.GetSlotList(SlotsType.WithTokenPresent)[0].OpenSession(SessionType.ReadWrite))
+            {
+                try
+                {
+                    session.Login(CKU.CKU_USER, Api.TokenPin);
+                }
+                catch (Pkcs11Exception ex) when (ex.RV == CKR.CKR_USER_ALREADY_LOGGED_IN)
+                {
+                }
+                var attribute = session.Factories.ObjectAttributeFactory;
+                var expired = new X509Certificate2(Path.Combine(Api.Certs, "expired.crt"));
+                session.CreateObject(new List<IObjectAttribute>
+                {
+                    attribute.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE), attribute.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509), attribute.Create(CKA.CKA_LABEL, "expired"),
+                    attribute.Create(CKA.CKA_SUBJECT, expired.SubjectName.RawData), attribute.Create(CKA.CKA_VALUE, expired.RawData)
+                });
+                DateTime signDate = DateTime.Now.AddDays(-500);
+                var signed = SignedSession.getSession(Api.ExpiredSerial, signDate);
+
+                Assert.Equal(Api.ExpiredSerial, signed.Certfiticate.GetSerialNumberString());
+                Assert.ThrowsAny<Exception>(() => new XmlSign().SignPKCS(Api.Base64(Api.Invoice), 1, signed, 92, null, null, signDate));
+            }
         }
 
         [Fact]
@@ -84,6 +120,7 @@ namespace CyteMex.Tests
 
             var pkcs7 = PdfTests.Signature(Convert.FromBase64String(signed), out AcroFields fields);
             Assert.Equal(Api.TokenSerial, pkcs7.SigningCertificate.SerialNumber.ToString(16).ToUpper());
+            Assert.Equal(SignedSession.Resp.Ok, SignedSession.getSession(Api.TokenSerial, DateTime.Now).Login());
         }
 
         private static string Reset(string pin, string newPin, string serial)

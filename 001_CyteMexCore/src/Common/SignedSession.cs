@@ -68,6 +68,8 @@ namespace CyteMex.Core.Common
                     else return Resp.Canceled;
                 }
             }
+            else if (sInfo.State == CKS.CKS_RO_USER_FUNCTIONS || sInfo.State == CKS.CKS_RW_USER_FUNCTIONS)
+                return Resp.Ok;
             return Resp.Fail;
         }
 
@@ -129,7 +131,7 @@ namespace CyteMex.Core.Common
                 {
                     try
                     {
-                        cacheSession.Add(lstSerial, newSession.Session);
+                        cacheSession[lstSerial] = newSession.Session;
                     }
                     catch { }
                 }
@@ -224,6 +226,7 @@ namespace CyteMex.Core.Common
                                 }
                             }
                         }
+                        session.CloseSession();
                     }
 
                 }

@@ -85,14 +85,17 @@ namespace CyteMex.Core.Sign
                     output = CreateDigestInfo(hashBytes, "1.3.14.3.2.26");
                     break;
                 case "System.Security.Cryptography.SHA256":
+                case "System.Security.Cryptography.SHA256Cng":
                     hashBytes = ComputeDigest(new Sha256Digest(), BufferToHash);
                     output = CreateDigestInfo(hashBytes, "2.16.840.1.101.3.4.2.1");
                     break;
                 case "System.Security.Cryptography.SHA384":
+                case "System.Security.Cryptography.SHA384Cng":
                     hashBytes = ComputeDigest(new Sha384Digest(), BufferToHash);
                     output = CreateDigestInfo(hashBytes, "2.16.840.1.101.3.4.2.2");
                     break;
                 case "System.Security.Cryptography.SHA512":
+                case "System.Security.Cryptography.SHA512Cng":
                     hashBytes = ComputeDigest(new Sha512Digest(), BufferToHash);
                     output = CreateDigestInfo(hashBytes, "2.16.840.1.101.3.4.2.3");
                     break;
@@ -135,6 +138,7 @@ namespace CyteMex.Core.Sign
 
             //Determine the key slot to be used
             var foundObject = FindPrivateKeys(session, Label);
+            bool mismatched = false;
             //Apply each key/slot
             foreach (IObjectHandle keyHandle in foundObject)
             {
@@ -144,18 +148,22 @@ namespace CyteMex.Core.Sign
                 try
                 {
                     // CheckSignature without arguments takes the key from the signature's KeyInfo,
-                    // so it can only succeed when KeyInfo matches the token key. A throw is
-                    // treated like a failed check, and the next key is tried.
-                    if (this.CheckSignature())
+                    // so it can only succeed when KeyInfo matches the token key. A throw means the
+                    // signature cannot be checked here (a reference to one of its Objects resolves
+                    // only once the signature is loaded): the next key is tried, and the last
+                    // key's signature is kept unchecked.
+                    mismatched = !this.CheckSignature();
+                    if (!mismatched)
                         break;
                 }
                 catch
                 {
+                    mismatched = false;
                 }
             }
-            // sign sets SignatureValue for every key it tries, so this is reached only when
-            // neither search found a key.
-            if (this.m_signature.SignatureValue == null || this.m_signature.SignatureValue.Length == 0)
+            // Reached when neither search found a key, or when the kept key's signature does not
+            // verify against KeyInfo.
+            if (this.m_signature.SignatureValue == null || this.m_signature.SignatureValue.Length == 0 || mismatched)
                 throw new Exception("PKCS11 Key not found");
         }
         /// <summary>
