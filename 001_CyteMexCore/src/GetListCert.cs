@@ -21,6 +21,7 @@ namespace CyteMex.Core
                 var x509Certificate2 = enumerator.Current;
                 exportCertificateses.Add(x509Certificate2);
             }
+            store.Close();
             return exportCertificateses;
         }
     }

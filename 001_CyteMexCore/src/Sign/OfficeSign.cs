@@ -73,16 +73,15 @@ namespace CyteMex.Core.Sign
         /// <summary>
         /// Signs through temporary files in the roaming application data folder. Unlike the
         /// overload above, this one rethrows errors and never sets message. The temporary files are
-        /// deleted only after a successful signing.
+        /// deleted whether or not the signing succeeds.
         /// </summary>
         public string SignOfficeBase64(string fileData, X509Certificate2 x509, ref string message)
         {
+            var tmp = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            var inputFilePath = tmp + Guid.NewGuid();
+            var outPutFilePath = tmp + Guid.NewGuid();
             try
             {
-                var tmp = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                var inputFilePath = tmp + Guid.NewGuid();
-                var outPutFilePath = tmp + Guid.NewGuid();
-
                 File.WriteAllBytes(inputFilePath, Convert.FromBase64String(fileData));
 
                 var signo = new OfficeSignature();
@@ -90,15 +89,17 @@ namespace CyteMex.Core.Sign
                 signo.ApplyDigitalSignature(inputFilePath, outPutFilePath);
                 var reader = File.ReadAllBytes(outPutFilePath);
                 var instance = Convert.ToBase64String(reader);
-
-                File.Delete(inputFilePath);
-                File.Delete(outPutFilePath);
                 return instance;
             }
             catch (Exception ex)
             {
                 _logger.Error("Sign Office  Error 2: " + ex);
                 throw;
+            }
+            finally
+            {
+                File.Delete(inputFilePath);
+                File.Delete(outPutFilePath);
             }
         }      
 
