@@ -566,7 +566,7 @@ namespace CyteMex.Core.Sign
             }
             catch (Exception ex)
             {
-                throw new XmlException2(ex.Message, ex);
+                throw new XmlException(ex.Message, ex);
             }
         }
         private string SignXmlTT78(X509Certificate2 cert, string fileData, int typeSign, DateTime signDate, ref string message,
