@@ -84,7 +84,7 @@ namespace CyteMex.Tests
                 DateTime signDate = DateTime.Now.AddDays(-500);
                 var signed = SignedSession.getSession(Api.ExpiredSerial, signDate);
 
-                Assert.Equal(Api.ExpiredSerial, signed.Certfiticate.GetSerialNumberString());
+                Assert.Equal(Api.ExpiredSerial, signed.Certificate.GetSerialNumberString());
                 Assert.ThrowsAny<Exception>(() => new XmlSign().SignPKCS(Api.Base64(Api.Invoice), 1, signed, 92, null, null, signDate));
             }
         }

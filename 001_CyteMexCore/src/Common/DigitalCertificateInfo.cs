@@ -149,11 +149,11 @@ namespace CyteMex.Core.Common
                 // exception.
                 if (rCert.Count == 0 && error.Length > 0)
                 {
-                    throw new CertfiticateException(error);
+                    throw new CertificateException(error);
                 }
                 return rCert;
             }
-            catch (CertfiticateException ex)
+            catch (CertificateException ex)
             {
                 throw ex;
             }

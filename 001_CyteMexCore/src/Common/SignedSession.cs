@@ -28,7 +28,7 @@ namespace CyteMex.Core.Common
 
         public ISession Session { get; set; }
         public string Message { get; set; }
-        public X509Certificate2 Certfiticate { get; set; }
+        public X509Certificate2 Certificate { get; set; }
         public string Label { get; internal set; }
 
         private static Dictionary<string, ISession> cacheSession = new Dictionary<string, ISession>();
@@ -113,7 +113,7 @@ namespace CyteMex.Core.Common
                                     return new SignedSession()
                                     {
                                         Session = session,
-                                        Certfiticate = cert,
+                                        Certificate = cert,
                                         Label = label
                                     };
                                 }
@@ -216,7 +216,7 @@ namespace CyteMex.Core.Common
                                             else
                                             {
                                                 signSession.Session = session;
-                                                signSession.Certfiticate = cert;
+                                                signSession.Certificate = cert;
                                                 signSession.Label = label;
                                                 return signSession;
                                             }

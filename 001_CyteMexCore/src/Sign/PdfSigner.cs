@@ -158,7 +158,7 @@ namespace CyteMex.Core.Sign
                         {
                             throw new Exception("Không tìm thấy token hợp lệ. Kiểm tra lại token đăng ký");
                         }
-                        if (session.Certfiticate == null)
+                        if (session.Certificate == null)
                         {
                             throw new Exception("Không tìm thấy chứng thư hợp lệ " + session.Message);
                         }

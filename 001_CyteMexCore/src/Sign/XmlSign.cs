@@ -72,10 +72,10 @@ namespace CyteMex.Core.Sign
             reference.AddTransform(xmlDsigEnvelopedSignatureTransform);
 
             KeyInfo keyInfo = new KeyInfo();
-            KeyInfoX509Data keyInfodata = new KeyInfoX509Data(session.Certfiticate);
+            KeyInfoX509Data keyInfodata = new KeyInfoX509Data(session.Certificate);
             KeyInfoName keyInfoName = new KeyInfoName();
             keyInfoName.Value = "Public key of certificate";
-            RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)session.Certfiticate.PublicKey.Key;
+            RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)session.Certificate.PublicKey.Key;
             RSAKeyValue keyValue = new RSAKeyValue(rsaKey);
             keyInfo.AddClause(keyValue);
             keyInfo.AddClause(keyInfodata);
@@ -118,8 +118,8 @@ namespace CyteMex.Core.Sign
                 signedXml.Signature.Id = "buyer";
 
             KeyInfo keyInfo = new KeyInfo();
-            KeyInfoX509Data keyInfodata = new KeyInfoX509Data(session.Certfiticate);
-            RSAKeyValue rsafor = new RSAKeyValue((RSA)session.Certfiticate.PublicKey.Key);
+            KeyInfoX509Data keyInfodata = new KeyInfoX509Data(session.Certificate);
+            RSAKeyValue rsafor = new RSAKeyValue((RSA)session.Certificate.PublicKey.Key);
 
             keyInfo.AddClause(rsafor);
             keyInfo.AddClause(keyInfodata);
@@ -192,10 +192,10 @@ namespace CyteMex.Core.Sign
             reference.AddTransform(xmlDsigEnvelopedSignatureTransform);
 
             KeyInfo keyInfo = new KeyInfo();
-            KeyInfoX509Data keyInfodata = new KeyInfoX509Data(session.Certfiticate);
+            KeyInfoX509Data keyInfodata = new KeyInfoX509Data(session.Certificate);
             KeyInfoName keyInfoName = new KeyInfoName();
             keyInfoName.Value = "Public key of certificate";
-            RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)session.Certfiticate.PublicKey.Key;
+            RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)session.Certificate.PublicKey.Key;
             RSAKeyValue keyValue = new RSAKeyValue(rsaKey);
             keyInfo.AddClause(keyValue);
             keyInfo.AddClause(keyInfodata);
@@ -234,7 +234,7 @@ namespace CyteMex.Core.Sign
 
             signedXml.Signature.Id = "proid";
 
-            AddSignaturePropertyTT78Pkcs(doc, signedXml, session.Certfiticate, signDate);
+            AddSignaturePropertyTT78Pkcs(doc, signedXml, session.Certificate, signDate);
 
             Reference reference = new Reference();
             reference.Uri = string.IsNullOrWhiteSpace(signId) ? "" : "#" + signId;
@@ -247,11 +247,11 @@ namespace CyteMex.Core.Sign
             reference1.AddTransform(xmlDsigEnvelopedSignatureTransform);
 
             KeyInfo keyInfo = new KeyInfo();
-            KeyInfoX509Data keyInfodata = new KeyInfoX509Data(session.Certfiticate);
-            keyInfodata.AddSubjectName(session.Certfiticate.Subject);
+            KeyInfoX509Data keyInfodata = new KeyInfoX509Data(session.Certificate);
+            keyInfodata.AddSubjectName(session.Certificate.Subject);
             KeyInfoName keyInfoName = new KeyInfoName();
             keyInfoName.Value = "Public key of certificate";
-            RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)session.Certfiticate.PublicKey.Key;
+            RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)session.Certificate.PublicKey.Key;
             RSAKeyValue keyValue = new RSAKeyValue(rsaKey);
             keyInfo.AddClause(keyValue);
             keyInfo.AddClause(keyInfodata);

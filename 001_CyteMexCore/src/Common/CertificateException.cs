@@ -5,17 +5,17 @@ namespace CyteMex.Core.Common
     using CyteMex.Core.Common;
 
     [Serializable]
-    internal class CertfiticateException : Exception
+    internal class CertificateException : Exception
     {
-        public CertfiticateException()
+        public CertificateException()
         {
         }
 
-        public CertfiticateException(string message) : base(message)
+        public CertificateException(string message) : base(message)
         {
         }
 
-        public CertfiticateException(string message, Exception innerException) : base(message, innerException)
+        public CertificateException(string message, Exception innerException) : base(message, innerException)
         {
         }
 
@@ -23,7 +23,7 @@ namespace CyteMex.Core.Common
         /// Deserialization constructor, which a serializable exception needs to be rebuilt from
         /// serialized data on the other side.
         /// </summary>
-        protected CertfiticateException(SerializationInfo info, StreamingContext context) : base(info, context)
+        protected CertificateException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     }
