@@ -120,8 +120,7 @@ namespace CyteMex.Core.Common
                 nsStore.Open(OpenFlags.OpenExistingOnly);
                 foreach (string Serial in lstserial)
                 {
-                    X509Certificate2Collection nsCol = new X509Certificate2Collection();
-                    nsCol = nsStore.Certificates.Find(X509FindType.FindBySerialNumber, Serial, false);
+                    X509Certificate2Collection nsCol = nsStore.Certificates.Find(X509FindType.FindBySerialNumber, Serial, false);
                     foreach (X509Certificate2 cert in nsCol)
                     {
                         // A date with no time part means the whole day, so it is moved to the
@@ -194,8 +193,7 @@ namespace CyteMex.Core.Common
             try
             {
                 nsStore.Open(OpenFlags.OpenExistingOnly);
-                X509Certificate2Collection nsCol = new X509Certificate2Collection();
-                nsCol = nsStore.Certificates.Find(X509FindType.FindBySerialNumber, serial, false);
+                X509Certificate2Collection nsCol = nsStore.Certificates.Find(X509FindType.FindBySerialNumber, serial, false);
                 foreach (X509Certificate2 cert in nsCol)
                 {
                     if (VerifyCertificate(cert, signDate_Invalid) != null)

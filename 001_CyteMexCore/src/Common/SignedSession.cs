@@ -78,7 +78,7 @@ namespace CyteMex.Core.Common
             ISession session = null;
             try
             {
-                bool r = cacheSession.TryGetValue(lstSerial, out session);
+                cacheSession.TryGetValue(lstSerial, out session);
             }
             catch
             {

@@ -14,9 +14,6 @@ namespace CyteMex.Core.Sign
     {
         private static readonly ILog _logger = LogManager.GetLogger(typeof(PdfSign).Name);
 
-        private readonly string subjectName;
-        private X509Certificate2 cert;
-
         public PdfSign()
         {
         }

@@ -36,7 +36,6 @@ namespace CyteMex.Core.Sign
                     {
                         string tmp = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
-                        string inputFilePath = tmp + Guid.NewGuid();
                         string outPutFilePath = tmp + Guid.NewGuid();
                         Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[1];
 
@@ -104,9 +103,6 @@ namespace CyteMex.Core.Sign
 
                         var instance = Convert.ToBase64String(reader2);
 
-                        // File.Delete does nothing when the file does not exist, so these calls
-                        // succeed even though inputFilePath was never written.
-                        File.Delete(inputFilePath);
                         File.Delete(outPutFilePath);
 
                         // A copy of the latest signed output stays in the application data folder
@@ -145,8 +141,6 @@ namespace CyteMex.Core.Sign
                 {
                     try
                     {
-                        string tmp = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-
                         Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[1];
 
                         X509CertificateParser cp = new X509CertificateParser();

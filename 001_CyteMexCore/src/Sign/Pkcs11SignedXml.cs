@@ -206,16 +206,8 @@ namespace CyteMex.Core.Sign
         /// </summary>
         private byte[] GetC14NXML(string prefix)
         {
-            Type thisType = typeof(SignedXml);
             // These member names belong to the framework's SignedXml internals. If one is not
             // found, the lookup returns null and the next use throws.
-            FieldInfo bCacheValidField = SignedXmlField("bCacheValid");
-            bool cacheValid = (bool)bCacheValidField.GetValue(this);
-            Type signedInfoType = typeof(SignedInfo);
-            PropertyInfo cacheValidProperty = signedInfoType.GetProperty("CacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
-            bool infoCacheValid = (bool)cacheValidProperty.GetValue(SignedInfo, null);
-            FieldInfo _digestedSignedInfoField = thisType.GetField("_digestedSignedInfo", BindingFlags.NonPublic | BindingFlags.Instance);
-
             FieldInfo m_containingDocumentField = SignedXmlField("m_containingDocument");
             XmlDocument doc = (XmlDocument)m_containingDocumentField.GetValue(this);
             string baseUri = (doc == null ? null : doc.BaseURI);
@@ -328,9 +320,6 @@ namespace CyteMex.Core.Sign
                 // GetDigestedOutput also feeds the hash object, so hash.Hash holds the same value
                 // afterwards.
                 _digestedSignedInfoField.SetValue(this, t.GetDigestedOutput(hash));
-                MemoryStream elemMS = (MemoryStream)t.GetOutput();
-                SHA1Cng cng = new SHA1Cng();
-                byte[] h2 = cng.ComputeHash(elemMS.ToArray());
                 // Marking the cache valid makes later calls reuse the stored digest until
                 // SignedInfo changes.
                 bCacheValidField.SetValue(this, true);
@@ -346,7 +335,6 @@ namespace CyteMex.Core.Sign
         {
             ArrayList references = SignedInfo.References;
 
-            Type thisType = typeof(SignedXml);
             FieldInfo m_refProcessedField = SignedXmlField("m_refProcessed");
             // The processed and level arrays must be fresh and sized to the current reference
             // count for the sort below.

@@ -63,7 +63,6 @@ namespace CyteMex.Core.Sign
 
             XmlNode assetsNode = doc.GetElementsByTagName(DLHDon).Item(0); //"DLHDon" DU LIEU HOA DON
 
-            string idTag = ((XmlElement)assetsNode).GetAttribute("Id");
             Pkcs11SignedXml signedXml = new Pkcs11SignedXml((XmlElement)assetsNode, session);
 
             Reference reference = new Reference();
@@ -73,8 +72,6 @@ namespace CyteMex.Core.Sign
 
             KeyInfo keyInfo = new KeyInfo();
             KeyInfoX509Data keyInfodata = new KeyInfoX509Data(session.Certificate);
-            KeyInfoName keyInfoName = new KeyInfoName();
-            keyInfoName.Value = "Public key of certificate";
             RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)session.Certificate.PublicKey.Key;
             RSAKeyValue keyValue = new RSAKeyValue(rsaKey);
             keyInfo.AddClause(keyValue);
@@ -132,7 +129,6 @@ namespace CyteMex.Core.Sign
             signedXml.AddReference(reference);
 
             signedXml.ComputeSignature();
-            var df = new System.Security.Cryptography.SignatureDescription();
             XmlElement xmlDigitalSignature = signedXml.GetXml();
             doc.DocumentElement.AppendChild(doc.ImportNode(xmlDigitalSignature, true));
 
@@ -193,8 +189,6 @@ namespace CyteMex.Core.Sign
 
             KeyInfo keyInfo = new KeyInfo();
             KeyInfoX509Data keyInfodata = new KeyInfoX509Data(session.Certificate);
-            KeyInfoName keyInfoName = new KeyInfoName();
-            keyInfoName.Value = "Public key of certificate";
             RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)session.Certificate.PublicKey.Key;
             RSAKeyValue keyValue = new RSAKeyValue(rsaKey);
             keyInfo.AddClause(keyValue);
@@ -249,8 +243,6 @@ namespace CyteMex.Core.Sign
             KeyInfo keyInfo = new KeyInfo();
             KeyInfoX509Data keyInfodata = new KeyInfoX509Data(session.Certificate);
             keyInfodata.AddSubjectName(session.Certificate.Subject);
-            KeyInfoName keyInfoName = new KeyInfoName();
-            keyInfoName.Value = "Public key of certificate";
             RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)session.Certificate.PublicKey.Key;
             RSAKeyValue keyValue = new RSAKeyValue(rsaKey);
             keyInfo.AddClause(keyValue);
@@ -276,8 +268,7 @@ namespace CyteMex.Core.Sign
             XmlElement signatureProperties = doc.CreateElement(string.Empty, "SignatureProperties", string.Empty);
             XmlElement signatureProperty = doc.CreateElement(string.Empty, "SignatureProperty", string.Empty);
             
-            XmlElement signatureProperties1 = signatureProperties;
-            objectElement.AppendChild(signatureProperties1);
+            objectElement.AppendChild(signatureProperties);
 
             signatureProperties.SetAttribute("Id", "TimeStamp");
             signatureProperty.SetAttribute("Target", "");
@@ -300,9 +291,7 @@ namespace CyteMex.Core.Sign
 
             signatureProperties.SetAttribute("Id", $"{signatureid}SigProps");
 
-            XmlElement signatureProperties1 = signatureProperties;
-
-            objectElement.AppendChild(signatureProperties1);
+            objectElement.AppendChild(signatureProperties);
             XmlElement signatureProperty = doc.CreateElement(string.Empty, "SignatureProperty", string.Empty);
             signatureProperty.SetAttribute("Target", string.IsNullOrWhiteSpace(signatureid) ? "#proid" : "#" + signatureid);
             signatureProperties.AppendChild(signatureProperty);
@@ -324,14 +313,11 @@ namespace CyteMex.Core.Sign
             XmlElement signatureProperties = doc.CreateElement("SignatureProperties");
             signatureProperties.SetAttribute("Id", $"SigProps");
 
-            XmlElement signatureProperties1 = signatureProperties;
-            objectElement.AppendChild(signatureProperties1);
+            objectElement.AppendChild(signatureProperties);
 
             XmlElement signatureProperty = doc.CreateElement(string.Empty, "SignatureProperty", string.Empty);
             signatureProperty.SetAttribute("Target", "#proid");
-            XmlElement signatureProperty1 = signatureProperty;
-
-            signatureProperties.AppendChild(signatureProperty1);
+            signatureProperties.AppendChild(signatureProperty);
             XmlElement signingTime = doc.CreateElement(string.Empty, "SigningTime", string.Empty);
             signingTime.InnerText = signDate.ToString("yyyy-MM-ddTHH:mm:ss");
             signatureProperty.AppendChild(signingTime);
@@ -349,7 +335,6 @@ namespace CyteMex.Core.Sign
             string NBan = "NBan";
             string NMua = "NMua";
             string DLHDon = "DLHDon";
-            var appdata = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             doc.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(fileData)));
             XmlNode roomNode = doc.DocumentElement.SelectSingleNode(DSCKS);
@@ -379,8 +364,6 @@ namespace CyteMex.Core.Sign
 
             KeyInfo keyInfo = new KeyInfo();
             KeyInfoX509Data keyInfodata = new KeyInfoX509Data(cert);
-            KeyInfoName keyInfoName = new KeyInfoName();
-            keyInfoName.Value = "Public key of certificate";
             RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)cert.PublicKey.Key;
             RSAKeyValue keyValue = new RSAKeyValue(rsaKey);
             keyInfo.AddClause(keyValue);
@@ -450,8 +433,6 @@ namespace CyteMex.Core.Sign
 
             KeyInfo keyInfo = new KeyInfo();
             KeyInfoX509Data keyInfodata = new KeyInfoX509Data(cert);
-            KeyInfoName keyInfoName = new KeyInfoName();
-            keyInfoName.Value = "Public key of certificate";
             RSAKeyValue keyValue = new RSAKeyValue((RSA)cert.PublicKey.Key);
             keyInfo.AddClause(keyValue);
             keyInfo.AddClause(keyInfodata);
@@ -464,7 +445,6 @@ namespace CyteMex.Core.Sign
             signedXml.AddReference(reference);
 
             signedXml.ComputeSignature();
-            var df = new System.Security.Cryptography.SignatureDescription();
             XmlElement xmlDigitalSignature = signedXml.GetXml();
             doc.DocumentElement.AppendChild(doc.ImportNode(xmlDigitalSignature, true));
 
@@ -524,8 +504,6 @@ namespace CyteMex.Core.Sign
 
             KeyInfo keyInfo = new KeyInfo();
             KeyInfoX509Data keyInfodata = new KeyInfoX509Data(cert);
-            KeyInfoName keyInfoName = new KeyInfoName();
-            keyInfoName.Value = "Public key of certificate";
             RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)cert.PublicKey.Key;
             RSAKeyValue keyValue = new RSAKeyValue(rsaKey);
             keyInfo.AddClause(keyValue);
@@ -611,8 +589,6 @@ namespace CyteMex.Core.Sign
             KeyInfo keyInfo = new KeyInfo();
             KeyInfoX509Data keyInfodata = new KeyInfoX509Data(cert);
             keyInfodata.AddSubjectName(cert.Subject);
-            KeyInfoName keyInfoName = new KeyInfoName();
-            keyInfoName.Value = "Public key of certificate";
             RSACryptoServiceProvider rsaKey = (RSACryptoServiceProvider)cert.PublicKey.Key;
             RSAKeyValue keyValue = new RSAKeyValue(rsaKey);
             keyInfo.AddClause(keyValue);
@@ -633,7 +609,6 @@ namespace CyteMex.Core.Sign
 
         public string XacThucXML(string fileData)
         {
-            string chukyxem = "";
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             doc.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(fileData)));
             SignedXml signedXML = new SignedXml(doc);
