@@ -2,7 +2,6 @@ using CyteMex.Host.Common;
 using CyteMex.Host.Forms;
 using System;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using log4net;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -30,9 +29,6 @@ namespace CyteMex.Host.API
         {
             base.Initialize(controllerContext);
         }
-
-        // lưu trạng thái lascert
-        private string lastCertSerial = "";
 
         /// <summary>
         /// Xuất thông tin chứng thư số
@@ -91,7 +87,6 @@ namespace CyteMex.Host.API
         [AcceptVerbs("GET", "POST")]
         public XmlSignInfo_Bill SignXml([FromBody]XmlSignInfo_Bill signinfo)
         {
-            string serial = "";
             signinfo.Message = "";
             signinfo.Status = FileStatus.New;
 
@@ -204,24 +199,23 @@ namespace CyteMex.Host.API
         [AcceptVerbs("GET", "POST")]
         public PdfSignInfo_Bill SignPdf([FromBody]PdfSignInfo_Bill signinfo)
         {
-            string serial = "";
+            string subject = "";
             try
             {
                 string status = "";
                 if (!string.IsNullOrWhiteSpace(signinfo.FileData))
                 {
-                    List<X509Certificate2> certX509Cert = new List<X509Certificate2>();
                     DateTime ngayky = DateTime.Now;
                     try
                     {
                         ngayky = DateTime.ParseExact(signinfo.SignDate, "dd-MM-yyyy HH:mm:ss", null);
                     }
                     catch { }
-                    certX509Cert = DigitalCertificateInfo.GetListCert(signinfo.CertSerial, ngayky);
+                    List<X509Certificate2> certX509Cert = DigitalCertificateInfo.GetListCert(signinfo.CertSerial, ngayky);
                     if (certX509Cert.Count > 0)
                     {
                         if (certX509Cert[0].Subject != null)
-                            serial = certX509Cert[0].Subject.ToString();
+                            subject = certX509Cert[0].Subject;
                         foreach (var cert in certX509Cert)
                         {
                             PdfSignTemplate template = new PdfSignTemplate();
@@ -280,7 +274,7 @@ namespace CyteMex.Host.API
             }
             catch (Exception ex)
             {
-                _logger.Error(serial + " " + ex.ToString());
+                _logger.Error(subject + " " + ex.ToString());
                 signinfo.Status = FileStatus.Error;
                 signinfo.FileData = "";
                 signinfo.ErrorDetail = "Lỗi trong quá trình ký. Vui lòng thử lại";

@@ -2,9 +2,7 @@ using CyteMex.Host.Common;
 using CyteMex.Host.Forms;
 using CyteMex.Host.Services;
 using System;
-using System.Diagnostics;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using CertificateInfo = CyteMex.Host.Common.CertificateInfo;
 using System.Reflection;
 
@@ -17,15 +15,7 @@ namespace CyteMex.Host.API
         [AcceptVerbs("GET", "POST")]
         public string Version()
         {
-            string strVersion = "";
-            Assembly ayAssembly = Assembly.GetExecutingAssembly();
-            FileVersionInfo ayFileVersionInfo = FileVersionInfo.GetVersionInfo(ayAssembly.Location);
-            strVersion = ayFileVersionInfo.FileVersion;
-            string strVersionOS = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            string strAssemblyOS = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-            string strProductOS = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion;
-           
-            return strVersionOS;
+            return Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
 
         /// <summary>
@@ -59,10 +49,7 @@ namespace CyteMex.Host.API
         [AcceptVerbs("GET", "POST")]
         public Int32 Reset(string pin, string newpin, string serial)
         {
-            //gán giá trị ban đầu
-            int sta = 0;
-            sta = new frm_ConfigPKCS().Reset(pin,newpin,serial);
-            return sta;
+            return new frm_ConfigPKCS().Reset(pin,newpin,serial);
         }
 
     }

@@ -3,20 +3,15 @@ using CyteMex.Host.Forms;
 using CyteMex.Host.Models.BaoHiem;
 using CyteMex.Host.Services;
 using log4net;
-using Net.Pkcs11Interop.HighLevelAPI;
 using System;
 using System.Windows.Forms;
-using System.Windows.Forms.VisualStyles;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using System.Globalization;
 
 namespace CyteMex.Host.API
 {
     public class QuanovoBHXHController : ApiController
     {
-        ISession session = null;
-
         /// <summary>
         /// logger
         /// </summary>
