@@ -56,7 +56,7 @@ namespace CyteMex.Core.Sign
             {
                 if (signingKey is DSA)
                 {
-                    this.SignedInfo.SignatureMethod = "http://www.w3.org/2000/09/xmldsig#dsa-sha1";
+                    this.SignedInfo.SignatureMethod = XmlDsigDSAUrl;
                 }
                 else
                 {
@@ -66,7 +66,7 @@ namespace CyteMex.Core.Sign
                     }
                     if (this.SignedInfo.SignatureMethod == null)
                     {
-                        this.SignedInfo.SignatureMethod = "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
+                        this.SignedInfo.SignatureMethod = XmlDsigRSASHA1Url;
                     }
                 }
             }

@@ -76,7 +76,7 @@ namespace CyteMex.Core.Sign
                         // or not the font is installed.
                         BaseFont bf = BaseFont.CreateFont(path, BaseFont.IDENTITY_H, true);
 
-                        appearance.Layer2Font = new iTextSharp.text.Font(bf, 8f, 0, BaseColor.Red);
+                        appearance.Layer2Font = new iTextSharp.text.Font(bf, 8f, iTextSharp.text.Font.NORMAL, BaseColor.Red);
 
                         // Only the date is shown in the stamp. The full SignDate is stored
                         // separately in the signature.
@@ -190,7 +190,7 @@ namespace CyteMex.Core.Sign
                         var path = Path.GetDirectoryName(Application.ExecutablePath) + "\\Resources\\times.ttf";
                         BaseFont bf = BaseFont.CreateFont(path, BaseFont.IDENTITY_H, true);
 
-                        appearance.Layer2Font = new iTextSharp.text.Font(bf, 8f, 0, BaseColor.Red);
+                        appearance.Layer2Font = new iTextSharp.text.Font(bf, 8f, iTextSharp.text.Font.NORMAL, BaseColor.Red);
 
                         appearance.Layer2Text = "Ký số bởi: " + SubjectName + " " + Environment.NewLine + "Ngày ký: " + SignDate.ToString("dd-MM-yyyy");
 
