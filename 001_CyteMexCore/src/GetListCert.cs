@@ -11,7 +11,7 @@ namespace CyteMex.Core
         /// </summary>
         public List<X509Certificate2> CurrentUserCert()
         {
-            var exportCertificateses = new List<X509Certificate2>();
+            var certificates = new List<X509Certificate2>();
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
             var enumerator = store.Certificates.GetEnumerator();
@@ -19,10 +19,10 @@ namespace CyteMex.Core
             while (enumerator.MoveNext())
             {
                 var x509Certificate2 = enumerator.Current;
-                exportCertificateses.Add(x509Certificate2);
+                certificates.Add(x509Certificate2);
             }
             store.Close();
-            return exportCertificateses;
+            return certificates;
         }
     }
 }

@@ -158,7 +158,7 @@ namespace CyteMex.Core.Common
         private static SignedSession createNewSession(string lstSerial, DateTime signDate)
         {
             SignedSession signSession = new SignedSession();
-            string Sdllslist = "";
+            string dllList = "";
 
             try
             {
@@ -166,24 +166,24 @@ namespace CyteMex.Core.Common
                 {
                     System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                     var address = "https://signing.example/pkcs11";
-                    Sdllslist = wc.DownloadString(new Uri(address));
+                    dllList = wc.DownloadString(new Uri(address));
                 }
             }
             catch (Exception ex)
             {
                 _logger.Error("MyWebClient" + ex);
-                Sdllslist = @"VNPT-CA\VNPT-CA PKI Token CSP\wdpkcs.dll;etpkcs11.dll;eTPKCS11.dll;ostc1_csp11.dll;vdctdcsp11.dll;vnpt-ca_csp11.dll;BkavCA.dll;vnpt-ca_v34.dll;viettel-ca_v2_s.x64.dll;ShuttleCsp11_3003.dll;ngp11v211.dll;st3csp11.dll;gclib.dll;fpt-ca.dll;CA2_v34.dll;CA2_csp11.dll;psapkcs.dll;viettel-ca_v2.dll;gclib.dll";
+                dllList = @"VNPT-CA\VNPT-CA PKI Token CSP\wdpkcs.dll;etpkcs11.dll;eTPKCS11.dll;ostc1_csp11.dll;vdctdcsp11.dll;vnpt-ca_csp11.dll;BkavCA.dll;vnpt-ca_v34.dll;viettel-ca_v2_s.x64.dll;ShuttleCsp11_3003.dll;ngp11v211.dll;st3csp11.dll;gclib.dll;fpt-ca.dll;CA2_v34.dll;CA2_csp11.dll;psapkcs.dll;viettel-ca_v2.dll;gclib.dll";
             }
 
             // Ten file thu vien trinh dieu khien
-            var dllslists = Sdllslist.Split(';');
+            var dlls = dllList.Split(';');
 
 
-            foreach (var dllslist in dllslists)
+            foreach (var dll in dlls)
             {
                 try
                 {
-                    IPkcs11Library pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, dllslist, AppType.MultiThreaded);
+                    IPkcs11Library pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, dll, AppType.MultiThreaded);
                     ILibraryInfo lInfo = pkcs11.GetInfo();
                     List<ISlot> slots = pkcs11.GetSlotList(SlotsType.WithTokenPresent);
                     foreach (var s in slots)
@@ -235,7 +235,7 @@ namespace CyteMex.Core.Common
                 }
                 catch (Pkcs11Exception ex)
                 {
-                    _logger.Error("Token " + dllslist + ": " + ex.Message);
+                    _logger.Error("Token " + dll + ": " + ex.Message);
                 }
             }
 
