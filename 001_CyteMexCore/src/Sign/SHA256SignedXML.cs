@@ -91,7 +91,6 @@ namespace CyteMex.Core.Sign
         private byte[] sign(string DigestAlgorithm)
         {
             byte[] sl = GetC14NXML("");
-            var gg = System.Text.Encoding.UTF8.GetString(sl);
             byte[] bytes = null;
             byte[] pkcs1Padding = null;
             // Maps the .NET digest type name from the SignatureDescription to a BouncyCastle
@@ -159,23 +158,13 @@ namespace CyteMex.Core.Sign
 
         private byte[] GetC14NXML(string prefix)
         {
-            FieldInfo field = typeof(SignedXml).GetField("bCacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
-            var bCacheValid = (bool)field.GetValue(this);
-
-            PropertyInfo property = typeof(SignedInfo).GetProperty("CacheValid", BindingFlags.NonPublic | BindingFlags.Instance);
-            bool flag = (bool)property.GetValue(SignedInfo, null);
-
-            FieldInfo field2 = typeof(SignedXml).GetField("_digestedSignedInfo", BindingFlags.NonPublic | BindingFlags.Instance);
-
             FieldInfo field3 = typeof(SignedXml).GetField("m_containingDocument", BindingFlags.NonPublic | BindingFlags.Instance);
             var xmlDocument = (XmlDocument)field3.GetValue(this);
             string text = (xmlDocument == null) ? null : xmlDocument.BaseURI;
 
             FieldInfo field4 = typeof(SignedXml).GetField("m_bResolverSet", BindingFlags.NonPublic | BindingFlags.Instance);
-            var tt = (bool)field4.GetValue(this);
 
             FieldInfo field5 = typeof(SignedXml).GetField("m_xmlResolver", BindingFlags.NonPublic | BindingFlags.Instance);
-            XmlResolver xcx = (XmlResolver) field5.GetValue(this);
 
             // The caller's resolver is used only when one was explicitly set. Otherwise an
             // XmlSecureResolver scoped to the document's base URI is used.
@@ -185,8 +174,8 @@ namespace CyteMex.Core.Sign
             // helpers. Every type and member name looked up below must exist in that assembly; if
             // one is missing, GetType or GetMethod returns null and the following Invoke throws.
             Assembly assembly = Assembly.Load("System.Security, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
-            var typess = assembly.GetType("System.Security.Cryptography.Xml.Utils");
-            MethodInfo method = typess.GetMethod("PreProcessElementInput", BindingFlags.NonPublic | BindingFlags.Static);
+            var utilsType = assembly.GetType("System.Security.Cryptography.Xml.Utils");
+            MethodInfo method = utilsType.GetMethod("PreProcessElementInput", BindingFlags.NonPublic | BindingFlags.Static);
             var element2 = SignedInfo.GetXml();
             // Canonical XML keeps namespace prefixes, so the prefix applied here changes the bytes
             // that are hashed and signed. It is applied to the standalone SignedInfo copy before
@@ -203,14 +192,14 @@ namespace CyteMex.Core.Sign
             var xmlDocument2 = (XmlDocument) re;
 
             FieldInfo field6 = typeof(SignedXml).GetField("m_context", BindingFlags.NonPublic | BindingFlags.Instance);
-            MethodInfo method2 = typess.GetMethod("GetPropagatedAttributes", BindingFlags.NonPublic | BindingFlags.Static);
+            MethodInfo method2 = utilsType.GetMethod("GetPropagatedAttributes", BindingFlags.NonPublic | BindingFlags.Static);
             object obj  = field6.GetValue(this);
 
 
-            var GetPropagatedAttributes = obj == null ? null : method2.Invoke(null, new object[]{ obj });
+            var propagatedAttributes = obj == null ? null : method2.Invoke(null, new object[]{ obj });
 
             Type canonxml = assembly.GetType("System.Security.Cryptography.Xml.CanonicalXmlNodeList");
-            MethodInfo method3 = typess.GetMethod("AddNamespaces", BindingFlags.NonPublic | BindingFlags.Static, null,
+            MethodInfo method3 = utilsType.GetMethod("AddNamespaces", BindingFlags.NonPublic | BindingFlags.Static, null,
                 new Type[]
                 {
                     typeof(XmlElement),
@@ -223,13 +212,13 @@ namespace CyteMex.Core.Sign
             method3.Invoke(null, new object[]
             {
                 xmlDocument2.DocumentElement,
-                GetPropagatedAttributes
+                propagatedAttributes
             });
 
             Transform canonicalizationMethodObject =  SignedInfo.CanonicalizationMethodObject;
             canonicalizationMethodObject.Resolver = resolver;
-            Type ttt = typeof(Transform);
-            PropertyInfo baseuriproperty = ttt.GetProperty("BaseURI", BindingFlags.NonPublic | BindingFlags.Instance);
+            Type transformType = typeof(Transform);
+            PropertyInfo baseuriproperty = transformType.GetProperty("BaseURI", BindingFlags.NonPublic | BindingFlags.Instance);
             // Transform.BaseURI is not public, so it is set through reflection. Relative
             // references then resolve against the containing document's base URI, which is null
             // when there is no containing document.
@@ -238,9 +227,9 @@ namespace CyteMex.Core.Sign
             canonicalizationMethodObject.LoadInput(xmlDocument2);
             // The cast requires the canonicalization transform to return a MemoryStream. Any other
             // stream type throws InvalidCastException.
-            var cc2 =(MemoryStream) canonicalizationMethodObject.GetOutput();
+            var output =(MemoryStream) canonicalizationMethodObject.GetOutput();
 
-            return cc2.ToArray();
+            return output.ToArray();
         }
 
         /// <summary>
@@ -285,13 +274,12 @@ namespace CyteMex.Core.Sign
                 FieldInfo field4 = typeof(SignedXml).GetField("m_bResolverSet", BindingFlags.NonPublic | BindingFlags.Instance);
 
                 FieldInfo field5 = typeof(SignedXml).GetField("m_xmlResolver", BindingFlags.NonPublic | BindingFlags.Instance);
-                XmlResolver tt = (XmlResolver)field5.GetValue(this);
 
                 XmlResolver resolver = ((bool)field4.GetValue(this)) ? ((XmlResolver)field5.GetValue(this)) : new XmlSecureResolver(new XmlUrlResolver(), text);
 
                 Assembly assembly = Assembly.Load("System.Security, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
-                var typess = assembly.GetType("System.Security.Cryptography.Xml.Utils");
-                MethodInfo method = typess.GetMethod("PreProcessElementInput", BindingFlags.NonPublic | BindingFlags.Static);
+                var utilsType = assembly.GetType("System.Security.Cryptography.Xml.Utils");
+                MethodInfo method = utilsType.GetMethod("PreProcessElementInput", BindingFlags.NonPublic | BindingFlags.Static);
                 var element2 = SignedInfo.GetXml();
                 SetPrefix(prefix, element2);
 
@@ -305,13 +293,13 @@ namespace CyteMex.Core.Sign
                 var xmlDocument2 = (XmlDocument)re;
 
                 FieldInfo field6 = typeof(SignedXml).GetField("m_context", BindingFlags.NonPublic | BindingFlags.Instance);
-                MethodInfo method2 = typess.GetMethod("GetPropagatedAttributes", BindingFlags.NonPublic | BindingFlags.Static);
+                MethodInfo method2 = utilsType.GetMethod("GetPropagatedAttributes", BindingFlags.NonPublic | BindingFlags.Static);
 
                 object obj = field6.GetValue(this);
-                var GetPropagatedAttributes = obj == null ? null : method2.Invoke(null, new object[] { obj });
+                var propagatedAttributes = obj == null ? null : method2.Invoke(null, new object[] { obj });
 
                 Type canonxml = assembly.GetType("System.Security.Cryptography.Xml.CanonicalXmlNodeList");
-                MethodInfo method3 = typess.GetMethod("AddNamespaces", BindingFlags.NonPublic | BindingFlags.Static, null,
+                MethodInfo method3 = utilsType.GetMethod("AddNamespaces", BindingFlags.NonPublic | BindingFlags.Static, null,
                     new Type[]
                     {
                     typeof(XmlElement),
@@ -321,20 +309,17 @@ namespace CyteMex.Core.Sign
                 method3.Invoke(null, new object[]
                 {
                     xmlDocument2.DocumentElement,
-                    GetPropagatedAttributes
+                    propagatedAttributes
                 });
 
                 Transform canonicalizationMethodObject = SignedInfo.CanonicalizationMethodObject;
                 canonicalizationMethodObject.Resolver = resolver;
-                Type ttt = typeof(Transform);
-                PropertyInfo baseuriproperty = ttt.GetProperty("BaseURI", BindingFlags.NonPublic | BindingFlags.Instance);
+                Type transformType = typeof(Transform);
+                PropertyInfo baseuriproperty = transformType.GetProperty("BaseURI", BindingFlags.NonPublic | BindingFlags.Instance);
                 baseuriproperty.SetValue(canonicalizationMethodObject, text, null);
 
                 canonicalizationMethodObject.LoadInput(xmlDocument2);
                 field2.SetValue(this, canonicalizationMethodObject.GetDigestedOutput(hash));
-                var aaa = (MemoryStream)canonicalizationMethodObject.GetOutput();
-                var sha1 = new SHA1Cng();
-                var rr = sha1.ComputeHash(aaa.ToArray());
                 field.SetValue(this, true);
             }
 
@@ -390,18 +375,18 @@ namespace CyteMex.Core.Sign
 
             Type referenceType = typeof(Reference);
             var method2 = referenceType.GetMethod("UpdateHashValue", BindingFlags.Instance | BindingFlags.NonPublic);
-            foreach (Reference referenc in list)
+            foreach (Reference reference in list)
             {
                 // A reference without a DigestMethod defaults to SHA-1.
-                if (referenc.DigestMethod == null)
-                    referenc.DigestMethod = XmlDsigSHA1Url;
+                if (reference.DigestMethod == null)
+                    reference.DigestMethod = XmlDsigSHA1Url;
 
 
 
                 object obj3 = documentField.GetValue(this);
 
 
-                var res = method2.Invoke(referenc, new object[]
+                method2.Invoke(reference, new object[]
                 {
                     obj3,
                     obj2
@@ -409,9 +394,9 @@ namespace CyteMex.Core.Sign
 
                 // A reference that has an Id joins the node list only after it is digested. Only
                 // references later in the sorted order can find it.
-                if (referenc.Id != null)
+                if (reference.Id != null)
                 {
-                    XmlElement xml = referenc.GetXml();
+                    XmlElement xml = reference.GetXml();
                     SetPrefix("ds", xml);
                     method.Invoke(obj2, new object[] { xml });
                 }
