@@ -21,7 +21,7 @@ namespace CyteMex.Core.Sign
         { }
 
         public string SignPKCS(string fileData, int typeSign, SignedSession session, int tt,
-                               string noteToSign_Name, string signNote_Name, DateTime signDate)
+                               string nodeToSign_Name, string signNode_Name, DateTime signDate)
         {
             _logger.Debug("SignPKCS TT = " + tt);
             switch (tt)
@@ -33,7 +33,7 @@ namespace CyteMex.Core.Sign
                 case 68:
                     return SignPkcs68(fileData, typeSign, session);
                 case 78:
-                    return SignPkcs78(fileData, typeSign, session, signDate, noteToSign_Name, signNote_Name);
+                    return SignPkcs78(fileData, typeSign, session, signDate, nodeToSign_Name, signNode_Name);
                 default:
                     return SignPkcs92(fileData, typeSign, session);
             }
@@ -47,23 +47,23 @@ namespace CyteMex.Core.Sign
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             doc.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(fileData)));
 
-            XmlNode roomNode = doc.DocumentElement.SelectSingleNode(DSCKS);
-            if (roomNode == null)
+            XmlNode dscksNode = doc.DocumentElement.SelectSingleNode(DSCKS);
+            if (dscksNode == null)
             {
-                roomNode = doc.CreateNode(XmlNodeType.Element, DSCKS, "");
-                doc.DocumentElement.AppendChild(roomNode);
+                dscksNode = doc.CreateNode(XmlNodeType.Element, DSCKS, "");
+                doc.DocumentElement.AppendChild(dscksNode);
             }
 
-            XmlNode Signature = roomNode.SelectSingleNode(typeSign == 1 ? NBan : NMua); //"NBan";
-            if (Signature == null)
+            XmlNode signatureNode = dscksNode.SelectSingleNode(typeSign == 1 ? NBan : NMua); //"NBan";
+            if (signatureNode == null)
             {
-                Signature = doc.CreateNode(XmlNodeType.Element, typeSign == 1 ? NBan : NMua, "");
-                roomNode.AppendChild(Signature);
+                signatureNode = doc.CreateNode(XmlNodeType.Element, typeSign == 1 ? NBan : NMua, "");
+                dscksNode.AppendChild(signatureNode);
             }
 
-            XmlNode assetsNode = doc.GetElementsByTagName(DLHDon).Item(0); //"DLHDon" DU LIEU HOA DON
+            XmlNode signNode = doc.GetElementsByTagName(DLHDon).Item(0); //"DLHDon" DU LIEU HOA DON
 
-            Pkcs11SignedXml signedXml = new Pkcs11SignedXml((XmlElement)assetsNode, session);
+            Pkcs11SignedXml signedXml = new Pkcs11SignedXml((XmlElement)signNode, session);
 
             Reference reference = new Reference();
             reference.Uri = "";
@@ -80,7 +80,7 @@ namespace CyteMex.Core.Sign
             signedXml.AddReference(reference);
 
             signedXml.ComputeSignature();
-            Signature.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
+            signatureNode.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
 
             byte[] orgData = Encoding.UTF8.GetBytes(doc.OuterXml);
             string data64 = Convert.ToBase64String(orgData);
@@ -160,23 +160,23 @@ namespace CyteMex.Core.Sign
             {
                 File.Delete(infilepath);
             }
-            XmlNode roomNode = doc.DocumentElement.SelectSingleNode(DSCKS);
-            if (roomNode == null)
+            XmlNode dscksNode = doc.DocumentElement.SelectSingleNode(DSCKS);
+            if (dscksNode == null)
             {
-                roomNode = doc.CreateNode(XmlNodeType.Element, DSCKS, "");
-                doc.DocumentElement.AppendChild(roomNode);
+                dscksNode = doc.CreateNode(XmlNodeType.Element, DSCKS, "");
+                doc.DocumentElement.AppendChild(dscksNode);
             }
 
-            XmlNode Signature = roomNode.SelectSingleNode(typeSign == 1 ? NBan : NMua); //"NBan";
-            if (Signature == null)
+            XmlNode signatureNode = dscksNode.SelectSingleNode(typeSign == 1 ? NBan : NMua); //"NBan";
+            if (signatureNode == null)
             {
-                Signature = doc.CreateNode(XmlNodeType.Element, typeSign == 1 ? NBan : NMua, "");
-                roomNode.AppendChild(Signature);
+                signatureNode = doc.CreateNode(XmlNodeType.Element, typeSign == 1 ? NBan : NMua, "");
+                dscksNode.AppendChild(signatureNode);
             }
 
-            XmlNode assetsNode = doc.GetElementsByTagName(DLHDon).Item(0); //"DLHDon" DU LIEU HOA DON
+            XmlNode signNode = doc.GetElementsByTagName(DLHDon).Item(0); //"DLHDon" DU LIEU HOA DON
 
-            Pkcs11SignedXml signedXml = new Pkcs11SignedXml((XmlElement)assetsNode, session);
+            Pkcs11SignedXml signedXml = new Pkcs11SignedXml((XmlElement)signNode, session);
 
             if (typeSign == 1)
                 signedXml.Signature.Id = "seller";
@@ -198,7 +198,7 @@ namespace CyteMex.Core.Sign
 
             signedXml.ComputeSignature();
 
-            Signature.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
+            signatureNode.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
 
             XmlElement xmlDigitalSignature = signedXml.GetXml();
             signedXml.LoadXml(xmlDigitalSignature);
@@ -212,15 +212,15 @@ namespace CyteMex.Core.Sign
             return data64;
         }
 
-        private string SignPkcs78(string fileData, int typeSign, SignedSession session, DateTime signDate, string noteToSign_Name, string signNote_Name)
+        private string SignPkcs78(string fileData, int typeSign, SignedSession session, DateTime signDate, string nodeToSign_Name, string signNode_Name)
         {
             _logger.Debug("SignPkcs78");
-            string nodesigned = noteToSign_Name; // "HDon";
+            string nodesigned = nodeToSign_Name; // "HDon";
 
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             doc.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(fileData)));
 
-            XmlNode signatureNode = doc.SelectSingleNode(signNote_Name);
+            XmlNode signatureNode = doc.SelectSingleNode(signNode_Name);
 
             XmlNode signNode = doc.GetElementsByTagName(nodesigned).Item(0);
             string signId = ((XmlElement)signNode).GetAttribute("Id");
@@ -337,22 +337,22 @@ namespace CyteMex.Core.Sign
             string DLHDon = "DLHDon";
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             doc.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(fileData)));
-            XmlNode roomNode = doc.DocumentElement.SelectSingleNode(DSCKS);
-            if (roomNode == null)
+            XmlNode dscksNode = doc.DocumentElement.SelectSingleNode(DSCKS);
+            if (dscksNode == null)
             {
-                roomNode = doc.CreateNode(XmlNodeType.Element, DSCKS, "");
-                doc.DocumentElement.AppendChild(roomNode);
+                dscksNode = doc.CreateNode(XmlNodeType.Element, DSCKS, "");
+                doc.DocumentElement.AppendChild(dscksNode);
             }
-            XmlNode Signature = roomNode.SelectSingleNode(typeSign == 1 ? NBan: NMua); //"NBan";
-            if (Signature == null)
+            XmlNode signatureNode = dscksNode.SelectSingleNode(typeSign == 1 ? NBan: NMua); //"NBan";
+            if (signatureNode == null)
             {
-                Signature = doc.CreateNode(XmlNodeType.Element, typeSign == 1 ? NBan : NMua, "");
-                roomNode.AppendChild(Signature);
+                signatureNode = doc.CreateNode(XmlNodeType.Element, typeSign == 1 ? NBan : NMua, "");
+                dscksNode.AppendChild(signatureNode);
             }
 
-            XmlNode assetsNode = doc.GetElementsByTagName(DLHDon).Item(0); //"DLHDon" DU LIEU HOA DON
+            XmlNode signNode = doc.GetElementsByTagName(DLHDon).Item(0); //"DLHDon" DU LIEU HOA DON
 
-            SignedXml signedXml = new SignedXml((XmlElement)assetsNode) { SigningKey = cert.PrivateKey };
+            SignedXml signedXml = new SignedXml((XmlElement)signNode) { SigningKey = cert.PrivateKey };
 
             AddSignatureProperty(doc, signedXml, cert, signDate);
 
@@ -373,7 +373,7 @@ namespace CyteMex.Core.Sign
 
             signedXml.ComputeSignature();
 
-            Signature.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
+            signatureNode.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
             byte[] orgData = Encoding.UTF8.GetBytes(doc.OuterXml);
             string data64 = Convert.ToBase64String(orgData);
 
@@ -386,7 +386,7 @@ namespace CyteMex.Core.Sign
         /// </summary>
         public string SignXml(X509Certificate2 cert, string fileData, int typeSign, 
                               DateTime signDate, int tt, ref string message,
-                              string noteToSign_Name, string signNote_Name)
+                              string nodeToSign_Name, string signNode_Name)
         {
             _logger.Debug("SignXml CSP TT = " + tt);
             switch (tt)
@@ -398,7 +398,7 @@ namespace CyteMex.Core.Sign
                 case 32:
                     return SignXmlTT32(cert, fileData, typeSign, ref message);
                 case 78:
-                    return SignXmlTT78(cert, fileData, typeSign, signDate, ref message, noteToSign_Name, signNote_Name);
+                    return SignXmlTT78(cert, fileData, typeSign, signDate, ref message, nodeToSign_Name, signNode_Name);
                 default:
                     return SignXmlTT92(cert, fileData, typeSign, signDate, ref message);
             }
@@ -475,23 +475,23 @@ namespace CyteMex.Core.Sign
             {
                 File.Delete(infilepath);
             }
-            XmlNode roomNode = doc.DocumentElement.SelectSingleNode(DSCKS);
-            if (roomNode == null)
+            XmlNode dscksNode = doc.DocumentElement.SelectSingleNode(DSCKS);
+            if (dscksNode == null)
             {
-                roomNode = doc.CreateNode(XmlNodeType.Element, DSCKS, "");
-                doc.DocumentElement.AppendChild(roomNode);
+                dscksNode = doc.CreateNode(XmlNodeType.Element, DSCKS, "");
+                doc.DocumentElement.AppendChild(dscksNode);
             }
 
-            XmlNode Signature = roomNode.SelectSingleNode(typeSign == 1 ? NBan : NMua); //"NBan";
-            if (Signature == null)
+            XmlNode signatureNode = dscksNode.SelectSingleNode(typeSign == 1 ? NBan : NMua); //"NBan";
+            if (signatureNode == null)
             {
-                Signature = doc.CreateNode(XmlNodeType.Element, typeSign == 1 ? NBan : NMua, "");
-                roomNode.AppendChild(Signature);
+                signatureNode = doc.CreateNode(XmlNodeType.Element, typeSign == 1 ? NBan : NMua, "");
+                dscksNode.AppendChild(signatureNode);
             }
 
-            XmlNode assetsNode = doc.GetElementsByTagName(DLHDon).Item(0); //"DLHDon" DU LIEU HOA DON
+            XmlNode signNode = doc.GetElementsByTagName(DLHDon).Item(0); //"DLHDon" DU LIEU HOA DON
 
-            SignedXml signedXml = new SignedXml((XmlElement)assetsNode) { SigningKey = cert.PrivateKey };
+            SignedXml signedXml = new SignedXml((XmlElement)signNode) { SigningKey = cert.PrivateKey };
 
             if (typeSign == 1)
                 signedXml.Signature.Id = "seller";
@@ -513,7 +513,7 @@ namespace CyteMex.Core.Sign
 
             signedXml.ComputeSignature();
 
-            Signature.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
+            signatureNode.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
 
             byte[] orgData = Encoding.UTF8.GetBytes(doc.OuterXml);
             string data64 = Convert.ToBase64String(orgData);
@@ -548,17 +548,17 @@ namespace CyteMex.Core.Sign
             }
         }
         private string SignXmlTT78(X509Certificate2 cert, string fileData, int typeSign, DateTime signDate, ref string message,
-                                   string noteToSign_Name, string signNote_Name)
+                                   string nodeToSign_Name, string signNode_Name)
         {
             _logger.Debug("SignXmlTT78");
-            string nodesigned = noteToSign_Name; // fkey tthdon;
+            string nodesigned = nodeToSign_Name; // fkey tthdon;
 
            
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             doc.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(fileData)));
                        
 
-            XmlNode signatureNode = doc.SelectSingleNode(signNote_Name);
+            XmlNode signatureNode = doc.SelectSingleNode(signNode_Name);
 
             XmlNode signNode = doc.GetElementsByTagName(nodesigned).Item(0);
             string signId = "";
@@ -569,7 +569,7 @@ namespace CyteMex.Core.Sign
                 signId = string.IsNullOrWhiteSpace(signId) ? signNode.Attributes.GetNamedItem("ID")?.Value : signId;
             }
             
-            string signatureid = signNote_Name?.Replace("/","").Replace("\\","").Replace(" ","") + signId;
+            string signatureid = signNode_Name?.Replace("/","").Replace("\\","").Replace(" ","") + signId;
             SignedXml signedXml = new SignedXml((XmlElement)signNode) { SigningKey = cert.PrivateKey };
             signedXml.Signature.Id = string.IsNullOrWhiteSpace(signatureid) ? "proid" : signatureid;
 
