@@ -3,11 +3,11 @@
 # test certificates in Mono's store, a SoftHSM2 token in place of the USB token), and starts it.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build 002_CyteMexHostAPI/CyteMex.Host.csproj -nologo -v q
+dotnet build CyteMex.Host/CyteMex.Host.csproj -nologo -v q
 [ -f run/env.sh ] || bash stubs/token/setup.sh "$PWD/run"
 source run/env.sh
 export MONO_IOMAP=all
-exe=002_CyteMexHostAPI/bin/Debug/net48/CyteMex.Host.exe
+exe=CyteMex.Host/bin/Debug/net48/CyteMex.Host.exe
 # Dialogs need a display; without one, a virtual one (Xvfb) that outlives a restart of the program.
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:${XVFB_DISPLAY:-88}
