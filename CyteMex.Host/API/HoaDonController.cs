@@ -361,8 +361,8 @@ namespace CyteMex.Host.API
                     {
                         input.convertHtmlToPdfInput.html = input.lsthtml[i];
 
-                        Options options = ConverHtml.GetOptions(input.convertHtmlToPdfInput);
-                        PageSettings settings = ConverHtml.GetPageSettings(options);
+                        Options options = ConvertHtml.GetOptions(input.convertHtmlToPdfInput);
+                        PageSettings settings = ConvertHtml.GetPageSettings(options);
 
                         byte[] bytes;
                         using (MemoryStream ms = new MemoryStream())

@@ -16,7 +16,7 @@ namespace CyteMex.Host.Helpers
         public double MarginRight { get; set; }
     }
 
-    public static class ConverHtml
+    public static class ConvertHtml
     {
         private const double MillimetresPerInch = 25.4;
 
